@@ -356,7 +356,7 @@ public static class AppearanceHost {
         // exports never interleave.
         lock(RecordsExportGate){
           file=CompletionRecords.NewExportPath(view,directory);
-          if(!AppearanceRenderer.CompletionTable(file,view,theme))throw new IOException("完成表导出失败");
+          if(!AppearanceRenderer.CompletionTable(file,view,theme,false))throw new IOException("完成表导出失败");
         }
         Plugin.Logger.LogInfo("[Records] 已导出 "+file);
         Json(raw,new{ok=true,path=file,level=view.Level,pack=view.PackId,

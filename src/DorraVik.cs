@@ -10,6 +10,16 @@ namespace DorraVik
         string PackId, string Name, string Tier, string Artwork, int Total, ulong ScoreTotal,
         ulong MaxScore, int PerfectDive, double Required, bool Unlocked, string Variant);
 
+    /// <summary>
+    /// The equipped pack background as the renderer draws it. The flow and prism tiers move.
+    /// </summary>
+    public sealed record PackBackgroundBadge(
+        string PackId, string Name, string Tier, string Artwork, string Variant, PackArtworkFrame? Frame)
+    {
+        public static readonly PackBackgroundBadge None = new("", "", "", "", "", null);
+        public bool Animated => Tier is "flow" or "prism";
+    }
+
     internal static class PackBackgrounds
     {
         private sealed record Progress(SongPack Pack, ulong Score, int PerfectDive, int Total);

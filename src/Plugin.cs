@@ -40,6 +40,8 @@ public sealed class Plugin:BasePlugin
         AppearanceStore.Initialize(root);
         PlayerName=AppearanceStore.Current.State.Name;
         SongInfoCache.LoadCatalog();
+        PlayHistoryStore.Initialize();
+        CollectibleArchive.Initialize();
         RatingRepository.Initialize();
         AppearanceHost.Start();
         AddComponent<RatingRuntime>();

@@ -208,6 +208,7 @@ public static class CompletionRecords
     }
 
     public static string Label(string language, string zh, string ja) => language == "ja" ? ja : zh;
+    public static string Label(string language, string zh, string ja, string en) => language == "en" ? en : Label(language, zh, ja);
 
     /// <summary>
     /// Builds the completion view from the local constant table. A level that is not

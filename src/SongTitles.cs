@@ -98,4 +98,3 @@ static class SongTitles
             .ThenBy(x => x.Tier).ToList();
     }
 }
-sealed record SongTitleItem(string SongId, string Text, string Tier, bool Unlocked, int Lamps, int Constants);

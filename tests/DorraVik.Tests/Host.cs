@@ -1,0 +1,63 @@
+using System.Net.Http;
+using DorraVik.Example;
+using UnityEngine;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DorraVik.Tests;
+
+/// <summary>
+/// The plug-in loaded once in the stand-in host, as the example starts it, over a copy of the
+/// sample save in a temporary config folder. Static state is shared, so tests run one at a time.
+/// </summary>
+internal static class Host
+{
+    private static readonly object Gate = new();
+    private static bool _started;
+    internal static string Parent { get; } = Path.Combine(Path.GetTempPath(), "dorravik-tests-" + Environment.ProcessId);
+    internal static string Root => Path.Combine(Parent, "DorraVik");
+    internal static string SavePath => Path.Combine(Parent, "save.json");
+    internal static HostGame Game { get; private set; } = null!;
+    internal static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(60) };
+
+    internal static void Start()
+    {
+        lock (Gate)
+        {
+            if (_started) return;
+            _started = true;
+            Directory.CreateDirectory(Parent);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "save.json"), SavePath, true);
+            BepInEx.Paths.ConfigPath = Parent;
+            Game = new HostGame(SavePath);
+            Game.Reload();
+            Game.Scene("select");
+            PlayerLoop.OpenWindow();
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify));
+            new Plugin().Load();
+            Until(() => Plugin.FirstRatingReady && RatingRepository.WrittenSnapshots > 0);
+        }
+    }
+
+    /// <summary>Runs frames until the condition holds, failing after the timeout.</summary>
+    internal static void Until(Func<bool> condition, int milliseconds = 20000)
+    {
+        var deadline = Environment.TickCount64 + milliseconds;
+        while (!condition())
+        {
+            if (Environment.TickCount64 > deadline) throw new TimeoutException("condition not reached");
+            PlayerLoop.Frame();
+            Thread.Sleep(10);
+        }
+    }
+
+    internal static HttpResponseMessage Send(HttpMethod method, string path, string? json = null, bool key = true)
+    {
+        var request = new HttpRequestMessage(method, "http://127.0.0.1:" + AppearanceHost.Port + path);
+        if (key) request.Headers.Add("X-InFalsus-Key", AppearanceHost.EditorUrl.Split("key=")[1]);
+        if (json != null) request.Content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
+        return Http.Send(request);
+    }
+
+    internal static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
+}
