@@ -61,3 +61,26 @@ internal static class Host
 
     internal static string Text(HttpResponseMessage response) => response.Content.ReadAsStringAsync().Result;
 }
+
+/// <summary>Edits the sample save that the host game reads, and restores it afterwards.</summary>
+internal sealed class SaveEdit : IDisposable
+{
+    private readonly string _original = File.ReadAllText(Host.SavePath);
+
+    internal SaveEdit(Action<System.Text.Json.Nodes.JsonArray> plays)
+    {
+        var save = System.Text.Json.Nodes.JsonNode.Parse(_original)!;
+        plays(save["plays"]!.AsArray());
+        File.WriteAllText(Host.SavePath, save.ToJsonString());
+        Host.Game.Reload();
+    }
+
+    internal static System.Text.Json.Nodes.JsonObject Play(int song, string difficulty, ulong score, string clear = "clear", int pace = 0) =>
+        new() { ["song"] = song, ["difficulty"] = difficulty, ["score"] = score, ["clear"] = clear, ["pace"] = pace, ["time"] = 1767500000 };
+
+    public void Dispose()
+    {
+        File.WriteAllText(Host.SavePath, _original);
+        Host.Game.Reload();
+    }
+}
