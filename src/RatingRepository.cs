@@ -5,8 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using DorraVik.Core;
-using FileMode = System.IO.FileMode;
-using File = System.IO.File;
 
 namespace DorraVik;
 

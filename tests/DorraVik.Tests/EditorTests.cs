@@ -31,15 +31,6 @@ public class EditorTests
         return JsonSerializer.Serialize(state, AppearanceStore.JsonOptions);
     }
 
-    private static void Press(int key)
-    {
-        Win32Host.SetKey(key, true);
-        PlayerLoop.Frame();
-        PlayerLoop.Frame();
-        Win32Host.SetKey(key, false);
-        PlayerLoop.Frame();
-    }
-
     [Fact]
     public void PageIsServedWithTitleAndKey()
     {
@@ -101,12 +92,12 @@ public class EditorTests
         File.WriteAllText(Path.Combine(bin, "xdg-open"), "#!/bin/sh\necho \"$1\" > '" + opened + "'\n");
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
         Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
-        Press(0x74);
+        Host.Press(0x74);
         Host.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == AppearanceHost.EditorUrl);
         var editor = Win32Host.CreateWindow("BrowserWindow", "DorraVik 外观编辑器", 1, 0, 0, 800, 600);
         Thread.Sleep(300);
         File.Delete(opened);
-        Press(0x74);
+        Host.Press(0x74);
         try
         {
             Assert.Equal(editor, GetForegroundWindow());

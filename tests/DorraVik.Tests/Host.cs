@@ -51,6 +51,16 @@ internal static class Host
         }
     }
 
+    /// <summary>Holds a key down for two frames, as a player's press.</summary>
+    internal static void Press(int key)
+    {
+        StandIn.Win32Host.SetKey(key, true);
+        PlayerLoop.Frame();
+        PlayerLoop.Frame();
+        StandIn.Win32Host.SetKey(key, false);
+        PlayerLoop.Frame();
+    }
+
     internal static HttpResponseMessage Send(HttpMethod method, string path, string? json = null, bool key = true)
     {
         var request = new HttpRequestMessage(method, "http://127.0.0.1:" + AppearanceHost.Port + path);

@@ -16,15 +16,6 @@ public class OverlayTests
         AppearanceStore.Save(theme);
     }
 
-    private static void Press(int key)
-    {
-        Win32Host.SetKey(key, true);
-        Host.Until(() => true);
-        PlayerLoop.Frame();
-        Win32Host.SetKey(key, false);
-        PlayerLoop.Frame();
-    }
-
     [Fact]
     public void PanelIsPresentedAtItsAnchorHiddenInPlayAndToggledByF6()
     {
@@ -45,10 +36,10 @@ public class OverlayTests
         Host.Game.Scene("select");
         Host.Until(() => Frame().Visible);
 
-        Press(0x75);
+        Host.Press(0x75);
         Assert.True(Plugin.OverlayManuallyHidden);
         Host.Until(() => !Frame().Visible && Frame().Y < 100);
-        Press(0x75);
+        Host.Press(0x75);
         Host.Until(() => Frame() is { Visible: true } frame && frame.Y == 100 + y);
     }
 
