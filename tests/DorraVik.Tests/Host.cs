@@ -51,6 +51,15 @@ internal static class Host
         }
     }
 
+    /// <summary>Saves an edited copy of the current theme, as the editor does.</summary>
+    internal static void Theme(Action<AppearanceTheme> edit)
+    {
+        var theme = System.Text.Json.JsonSerializer.Deserialize<AppearanceTheme>(
+            System.Text.Json.JsonSerializer.Serialize(AppearanceStore.Current, AppearanceStore.JsonOptions), AppearanceStore.JsonOptions)!;
+        edit(theme);
+        AppearanceStore.Save(theme);
+    }
+
     /// <summary>Holds a key down for two frames, as a player's press.</summary>
     internal static void Press(int key)
     {

@@ -27,13 +27,11 @@ public class ImageTests
     {
         Host.Start();
         var folder = Path.Combine(Host.Parent, "exports");
-        var theme = JsonSerializer.Deserialize<AppearanceTheme>(JsonSerializer.Serialize(AppearanceStore.Current, AppearanceStore.JsonOptions), AppearanceStore.JsonOptions)!;
-        theme.ExportDirectory = folder;
-        AppearanceStore.Save(theme);
+        Host.Theme(theme => theme.ExportDirectory = folder);
         Plugin.ExportB30Image();
         using (var response = Host.Send(HttpMethod.Post, "/api/export", "{}")) Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(["b30.png", "b30_2.png"], Directory.GetFiles(folder).Select(Path.GetFileName).Order(StringComparer.Ordinal));
-        Assert.Equal(theme.State.Canvas["b30"].Width, PngSize(File.ReadAllBytes(Path.Combine(folder, "b30_2.png"))).Width);
+        Assert.Equal(AppearanceStore.Current.State.Canvas["b30"].Width, PngSize(File.ReadAllBytes(Path.Combine(folder, "b30_2.png"))).Width);
     }
 
     [Fact]

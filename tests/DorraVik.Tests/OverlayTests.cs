@@ -9,13 +9,6 @@ public class OverlayTests
 {
     private static PresentedFrame Frame() => Win32Host.Frame(DesktopOverlay.Active!.Window);
 
-    private static void Theme(Action<AppearanceTheme> edit)
-    {
-        var theme = JsonSerializer.Deserialize<AppearanceTheme>(JsonSerializer.Serialize(AppearanceStore.Current, AppearanceStore.JsonOptions), AppearanceStore.JsonOptions)!;
-        edit(theme);
-        AppearanceStore.Save(theme);
-    }
-
     [Fact]
     public void PanelIsPresentedAtItsAnchorHiddenInPlayAndToggledByF6()
     {
@@ -48,7 +41,7 @@ public class OverlayTests
     {
         Host.Start();
         Host.Game.Scene("select");
-        Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = true);
+        Host.Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = true);
         try
         {
             Host.Until(() => GUIStyle.LastDraw is { Texture: not null } draw && draw.Frame == PlayerLoop.FrameCount - 1 && Frame().Alpha == 0);
@@ -57,7 +50,7 @@ public class OverlayTests
             Assert.Equal(surface, (texture.width, texture.height));
             Assert.Contains(texture.Data.Where((_, i) => i % 4 == 3), alpha => alpha == 255);
         }
-        finally { Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = false); }
+        finally { Host.Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = false); }
         Host.Until(() => Frame().Alpha == 255);
     }
 
@@ -120,10 +113,12 @@ public class OverlayTests
     public void BridgeDropsFramesOfOtherGenerations()
     {
         Host.Start();
-        Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = true);
+        Host.Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = true);
         try
         {
-            Host.Until(() => GameOverlayBridge.WantsFrame);
+            // The panel's own frame of this generation is shown first, so none arrives mid-test.
+            Host.Until(() => GameOverlayBridge.WantsFrame && DesktopOverlay.Active!.PaintedGeneration == AppearanceStore.Generation
+                && GUIStyle.LastDraw?.Frame == PlayerLoop.FrameCount - 1);
             var pixels = new byte[4 * 4 * 4];
             var handle = System.Runtime.InteropServices.GCHandle.Alloc(pixels, System.Runtime.InteropServices.GCHandleType.Pinned);
             try
@@ -140,6 +135,6 @@ public class OverlayTests
             }
             finally { handle.Free(); }
         }
-        finally { Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = false); }
+        finally { Host.Theme(theme => theme.State.Canvas["overlay"].IncludeInGameScreenshots = false); }
     }
 }
