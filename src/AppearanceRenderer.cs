@@ -388,9 +388,9 @@ public static class AppearanceRenderer
         foreach (var family in context.Families.Values)
         {
             // Each family is deleted before the private collection it was cloned from.
-            if (family.Family != IntPtr.Zero) GdipDeleteFontFamily(family.Family);
+            if (family.Family != nint.Zero) GdipDeleteFontFamily(family.Family);
             var collection = family.Collection;
-            if (collection != IntPtr.Zero) GdipDeletePrivateFontCollection(ref collection);
+            if (collection != nint.Zero) GdipDeletePrivateFontCollection(ref collection);
         }
         context.Families.Clear();
         context.Glyphs.Clear();
@@ -446,7 +446,7 @@ public static class AppearanceRenderer
             }
             // When GDI refuses the file no count is recorded, so the later release for it returns
             // without calling GDI.
-            if (AddFontResourceExW(file, 0x10, IntPtr.Zero) <= 0) return;
+            if (AddFontResourceExW(file, 0x10, nint.Zero) <= 0) return;
             FontRegistrations[file] = 1;
         }
     }
@@ -462,7 +462,7 @@ public static class AppearanceRenderer
             }
             FontRegistrations.Remove(file);
             // Only the last holder removes the file, using the same flag it was added with.
-            RemoveFontResourceExW(file, 0x10, IntPtr.Zero);
+            RemoveFontResourceExW(file, 0x10, nint.Zero);
         }
     }
 
@@ -488,9 +488,9 @@ public static class AppearanceRenderer
         var cacheDirectory = Path.Combine(AppearanceStore.Root, "appearance", "cache",
             profileList ? "completion-thumbnails" : "thumbnails");
         var prepared = PreparePreviewImage(file, cacheDirectory, limit);
-        if (prepared is null) return IntPtr.Zero;
+        if (prepared is null) return nint.Zero;
         var image = LoadPreviewBitmap(prepared.File);
-        if (image == IntPtr.Zero) return IntPtr.Zero;
+        if (image == nint.Zero) return nint.Zero;
         try
         {
             GdipGetImageWidth(image, out var width);
@@ -529,7 +529,7 @@ public static class AppearanceRenderer
             // that the preview cache now owns. If anything above throws, the finally block
             // disposes it instead. Callers must never dispose an image obtained through this path.
             var cachedImage = image;
-            image = IntPtr.Zero;
+            image = nint.Zero;
             return cachedImage;
         }
         finally { DisposeBitmap(image); }
@@ -543,7 +543,7 @@ public static class AppearanceRenderer
         // lives only in memory, so the thumbnail file can later be trimmed or replaced while the
         // clone stays cached.
         if (GdipCreateBitmapFromFile(file, out var source) != 0)
-            return IntPtr.Zero;
+            return nint.Zero;
         try
         {
             GdipGetImageWidth(source, out var width);
@@ -614,15 +614,15 @@ public static class AppearanceRenderer
             // here too. The lock order is always PreviewDiskGate, then StartupGate.
             lock (StartupGate)
             {
-                if (_token == IntPtr.Zero)
+                if (_token == nint.Zero)
                 {
                     var input = new StartupInput { Version = 1 };
-                    Check(GdiplusStartup(out _token, ref input, IntPtr.Zero), "GDI+ startup");
+                    Check(GdiplusStartup(out _token, ref input, nint.Zero), "GDI+ startup");
                 }
             }
             if (GdipCreateBitmapFromFile(file, out var image) != 0)
                 return null;
-            var scaled = IntPtr.Zero;
+            var scaled = nint.Zero;
             try
             {
                 GdipGetImageWidth(image, out var width);
@@ -640,7 +640,7 @@ public static class AppearanceRenderer
                 // half-written PNG.
                 var temporary = thumbnail + ".tmp";
                 var png = Png;
-                Check(GdipSaveImageToFile(scaled, temporary, ref png, IntPtr.Zero), "preview cache");
+                Check(GdipSaveImageToFile(scaled, temporary, ref png, nint.Zero), "preview cache");
                 File.Move(temporary, thumbnail, true);
                 // The metadata records the source's dimensions, not the thumbnail's. It is written
                 // after the PNG, so a crash in between leaves a thumbnail without metadata, which
@@ -728,9 +728,9 @@ public static class AppearanceRenderer
 
     private static void Ready(AppearanceTheme theme) {
         lock (StartupGate) {
-            if (_token == IntPtr.Zero) {
+            if (_token == nint.Zero) {
                 var input = new StartupInput { Version = 1 };
-                Check(GdiplusStartup(out _token, ref input, IntPtr.Zero), "GDI+ startup");
+                Check(GdiplusStartup(out _token, ref input, nint.Zero), "GDI+ startup");
             }
         }
         var context = Context;
@@ -757,7 +757,7 @@ public static class AppearanceRenderer
     }
 
     public static void DisposeBitmap(nint image) {
-        if (image != IntPtr.Zero) GdipDisposeImage(image);
+        if (image != nint.Zero) GdipDisposeImage(image);
     }
 
     /// <summary>
@@ -997,18 +997,18 @@ public static class AppearanceRenderer
         // Images come from one of three places. Preview or capped contexts return a thumbnail
         // owned by the preview cache, with owned false. Retained loads are owned by the context.
         // Only unretained full loads set owned, and the caller must then dispose them.
-        if (string.IsNullOrEmpty(file)) return IntPtr.Zero;
-        if (!File.Exists(file)) return IntPtr.Zero;
+        if (string.IsNullOrEmpty(file)) return nint.Zero;
+        if (!File.Exists(file)) return nint.Zero;
         if (Context.Preview || Context.SourceImageLimit > 0) return PreviewImage(file, Context.SourceImageLimit);
         var images = Context.Images;
         // Retained images are keyed by path alone, so a file changed on disk is not reloaded until
         // the context is cleared.
         if (images.TryGetValue(file, out var image)) return image;
-        if (GdipCreateBitmapFromFile(file, out image) != 0) image = IntPtr.Zero;
+        if (GdipCreateBitmapFromFile(file, out image) != 0) image = nint.Zero;
         // A failed retained load is cached as zero, so the file is not retried until Ready clears
         // the context.
         if (retain) images[file] = image;
-        else owned = image != IntPtr.Zero;
+        else owned = image != nint.Zero;
         return image;
     }
 
@@ -1023,8 +1023,8 @@ public static class AppearanceRenderer
         // Failed lookups are cached too. A key keeps its first result until the context is
         // cleared, which happens when a theme font file changes the resource key.
         if (families.TryGetValue(key, out var cached)) return cached.Family;
-        var family = IntPtr.Zero;
-        var collection = IntPtr.Zero;
+        var family = nint.Zero;
+        var collection = nint.Zero;
         var builtinFile = key == "completion-medal"
             ? AppearanceStore.SafePath("appearance/builtin/fonts/DorraVikCompletionSeal.ttf")
             : null;
@@ -1043,13 +1043,13 @@ public static class AppearanceRenderer
             // added to GDI, once per context, so the glyph test finds this face.
             if (Context.PrivateFonts.Add(file)) RegisterPrivateFont(file);
         }
-        if (family == IntPtr.Zero)
+        if (family == nint.Zero)
         {
             // A collection that yielded no family is deleted at once, and the cache stores zero
             // for it.
-            if (collection != IntPtr.Zero) {
+            if (collection != nint.Zero) {
                 GdipDeletePrivateFontCollection(ref collection);
-                collection = IntPtr.Zero;
+                collection = nint.Zero;
             }
             GdipCreateFontFamilyFromName(key switch
             {
@@ -1060,16 +1060,16 @@ public static class AppearanceRenderer
                 "serif" => "Georgia",
                 "mono" => "Consolas",
                 _ => "Bahnschrift"
-            }, IntPtr.Zero, out family);
+            }, nint.Zero, out family);
             // Fallbacks keep text visible when a preferred family is absent.
-            if (family == IntPtr.Zero && key == "japanese")
-                GdipCreateFontFamilyFromName("Meiryo", IntPtr.Zero, out family);
-            if (family == IntPtr.Zero && key == "japanese")
-                GdipCreateFontFamilyFromName("Microsoft YaHei", IntPtr.Zero, out family);
-            if (family == IntPtr.Zero && key == "chinese")
-                GdipCreateFontFamilyFromName("Microsoft YaHei", IntPtr.Zero, out family);
-            if (family == IntPtr.Zero)
-                GdipCreateFontFamilyFromName("Segoe UI", IntPtr.Zero, out family);
+            if (family == nint.Zero && key == "japanese")
+                GdipCreateFontFamilyFromName("Meiryo", nint.Zero, out family);
+            if (family == nint.Zero && key == "japanese")
+                GdipCreateFontFamilyFromName("Microsoft YaHei", nint.Zero, out family);
+            if (family == nint.Zero && key == "chinese")
+                GdipCreateFontFamilyFromName("Microsoft YaHei", nint.Zero, out family);
+            if (family == nint.Zero)
+                GdipCreateFontFamilyFromName("Segoe UI", nint.Zero, out family);
         }
         // Font families are cached by key, not by file. The collection is kept next to the family
         // because the family was cloned from it, and both are freed in ClearContext.
@@ -1082,7 +1082,7 @@ public static class AppearanceRenderer
     private static bool Supports(nint family, string text)
     {
         // A missing family reports no support, so Text tries its fallbacks.
-        if (family == IntPtr.Zero) return false;
+        if (family == nint.Zero) return false;
         var glyphs = Context.Glyphs;
         if (!glyphs.TryGetValue(family, out var known))
             glyphs[family] = known = new Dictionary<char, bool>();
@@ -1104,15 +1104,15 @@ public static class AppearanceRenderer
             var family_name = new StringBuilder(32);
             // GDI resolves the face by the GDI+ family name.
             GdipGetFamilyName(family, family_name, 0);
-            var hdc = CreateCompatibleDC(IntPtr.Zero);
+            var hdc = CreateCompatibleDC(nint.Zero);
             var font = CreateFontW(-16, 0, 0, 0, 400, 0, 0, 0, 1, 0, 0, 0, 0,
                 family_name.ToString());
             // On failure nothing is cached, so the same characters are tested again on the next
             // call.
-            if (hdc == IntPtr.Zero || font == IntPtr.Zero)
+            if (hdc == nint.Zero || font == nint.Zero)
             {
-                if (font != IntPtr.Zero) DeleteObject(font);
-                if (hdc != IntPtr.Zero) DeleteDC(hdc);
+                if (font != nint.Zero) DeleteObject(font);
+                if (hdc != nint.Zero) DeleteDC(hdc);
                 return false;
             }
             var old = SelectObject(hdc, font);
@@ -1157,7 +1157,7 @@ public static class AppearanceRenderer
     {
         if (rect.W <= 0 || rect.H <= 0 || string.IsNullOrEmpty(text)) return 0;
         var family = FontFamily(font, theme);
-        if (family == IntPtr.Zero) return 0;
+        if (family == nint.Zero) return 0;
         // If the family lacks any character, try the japanese family, then fall back to symbols
         // even when symbols may lack some characters too.
         if (!Supports(family, text))
@@ -1168,7 +1168,7 @@ public static class AppearanceRenderer
         // Sizes below 8 are raised to 8. A failed bold font is retried as regular.
         if (GdipCreateFont(family, Math.Max(8, size), bold ? 1 : 0, 2, out var nativeFont) != 0)
             GdipCreateFont(family, Math.Max(8, size), 0, 2, out nativeFont);
-        if (nativeFont == IntPtr.Zero) return 0;
+        if (nativeFont == nint.Zero) return 0;
         GdipCreateSolidFill(color, out var brush);
         GdipCreateStringFormat(wrap ? 0 : 0x00001000, 0, out var format);
         GdipSetStringFormatTrimming(format, 3);
@@ -1242,7 +1242,7 @@ public static class AppearanceRenderer
                     if (GdipAddPathString(path, text, -1, family, fontStyle, fontSize,
                             ref rect, format) == 0
                         && GdipGetPathWorldBounds(path, out var bounds,
-                            IntPtr.Zero, IntPtr.Zero) == 0
+                            nint.Zero, nint.Zero) == 0
                         && bounds.W > 0 && bounds.H > 0)
                     {
                         // Center the glyph outlines' actual bounds in the rectangle.
@@ -1315,7 +1315,7 @@ public static class AppearanceRenderer
         // An empty destination, missing file or failed load draws nothing.
         if (dest.W <= 0 || dest.H <= 0) return;
         var image = Image(file, retain, out var owned);
-        if (image == IntPtr.Zero) return;
+        if (image == nint.Zero) return;
         try
         {
             GdipGetImageWidth(image, out var nativeWidth); GdipGetImageHeight(image, out var nativeHeight);
@@ -1373,14 +1373,14 @@ public static class AppearanceRenderer
             {
                 M00 = 1, M11 = 1, M22 = 1, M33 = (float)(opacity / 100.0), M44 = 1
             };
-            GdipSetImageAttributesColorMatrix(attributes, 1, 1, ref matrix, IntPtr.Zero, 0);
+            GdipSetImageAttributesColorMatrix(attributes, 1, 1, ref matrix, nint.Zero, 0);
             try
             {
                 // Explicit source rectangle samples the crop directly,
                 // so no Clamp wrap/edge addressing path is needed.
                 GdipDrawImagePointsRect(g, image, destination, 3,
                     x * drawScale, y * drawScaleY, width * drawScale, height * drawScaleY,
-                    2, attributes, IntPtr.Zero, IntPtr.Zero);
+                    2, attributes, nint.Zero, nint.Zero);
             }
             finally { GdipDisposeImageAttributes(attributes); }
         }
@@ -1405,7 +1405,7 @@ public static class AppearanceRenderer
         // Throws if the bitmap or its graphics cannot be created, and a bitmap whose graphics
         // failed is disposed first. On success the caller owns both and must delete the graphics
         // and dispose the bitmap.
-        Check(GdipCreateBitmapFromScan0(w, h, 0, PixelArgb, IntPtr.Zero, out var image), "bitmap");
+        Check(GdipCreateBitmapFromScan0(w, h, 0, PixelArgb, nint.Zero, out var image), "bitmap");
         var graphicsStatus = GdipGetImageGraphicsContext(image, out g);
         if (graphicsStatus != 0) { DisposeBitmap(image); Check(graphicsStatus, "graphics"); }
         GdipSetSmoothingMode(g, 4);
@@ -1566,7 +1566,7 @@ public static class AppearanceRenderer
             // Work on a copy so the base frame stays reusable.
             Check(GdipCloneBitmapAreaI(0, 0, w, h, PixelArgb, background, out var owned),
                 "overlay base clone");
-            nint g = IntPtr.Zero;
+            nint g = nint.Zero;
             var saved = false;
             try
             {
@@ -1581,7 +1581,7 @@ public static class AppearanceRenderer
                 // Pack motion goes between the base copy and the foreground. The base must
                 // therefore have been rendered without the header, or the sweeps would cover the
                 // text.
-                if (foreground != IntPtr.Zero)
+                if (foreground != nint.Zero)
                 {
                     var layer = theme.State.Overlay["bg"];
                     if (layer.Visible)
@@ -1598,7 +1598,7 @@ public static class AppearanceRenderer
             }
             finally
             {
-                if (g != IntPtr.Zero) GdipDeleteGraphics(g);
+                if (g != nint.Zero) GdipDeleteGraphics(g);
                 if (!saved) DisposeBitmap(owned);
             }
         }
@@ -1693,7 +1693,7 @@ public static class AppearanceRenderer
         var image = Overlay(name, rating, delta, deltaAge: deltaAge);
         try {
             var encoder = Png;
-            return GdipSaveImageToFile(image, file, ref encoder, IntPtr.Zero) == 0;
+            return GdipSaveImageToFile(image, file, ref encoder, nint.Zero) == 0;
         } finally { DisposeBitmap(image); }
     }
 
@@ -1841,7 +1841,7 @@ public static class AppearanceRenderer
         if (footerHeight > 0) B30Footer(g, theme, width, contentHeight, footerHeight, time);
         }
         var saveEncoder = Png;
-        var ok = GdipSaveImageToFile(image, file, ref saveEncoder, IntPtr.Zero) == 0;
+        var ok = GdipSaveImageToFile(image, file, ref saveEncoder, nint.Zero) == 0;
         // The old entry is dropped before saving, so a failed save or an oversized PNG never
         // leaves a stale cache entry behind.
         if (previewWidth == 0) Exports.Remove(jackets);
@@ -1940,11 +1940,11 @@ public static class AppearanceRenderer
                 M33 = (float)(bg.Opacity / 100.0 * 0.92), M44 = 1 };
             try {
                 GdipSetImageAttributesColorMatrix(attributes, 1, 1, ref matrix,
-                    IntPtr.Zero, 0);
+                    nint.Zero, 0);
                 // Omit the optional WrapMode flags and supply the
                 // whole source. No Clamp address edge can remain.
                 GdipDrawImagePointsRect(g, surface, destination, 3,
-                    0, 0, sourceWidth, sourceHeight, 2, attributes, IntPtr.Zero, IntPtr.Zero);
+                    0, 0, sourceWidth, sourceHeight, 2, attributes, nint.Zero, nint.Zero);
             } finally { GdipDisposeImageAttributes(attributes); }
         } finally { GdipDeleteGraphics(media); DisposeBitmap(surface); }
         DrawImage(g, AppearanceStore.SafePath("appearance/builtin/b30-grid.png"), new Rect(0, 0, w, h),
@@ -2231,7 +2231,7 @@ public static class AppearanceRenderer
             // font's own side bearings therefore do not shift the seal.
             var slot = new Rect(0, 0, 500 * u, 500 * u);
             if (GdipAddPathString(path, medal.Glyph, -1, family, 0, 76 * u, ref slot, format) != 0
-                || GdipGetPathWorldBounds(path, out var bounds, IntPtr.Zero, IntPtr.Zero) != 0
+                || GdipGetPathWorldBounds(path, out var bounds, nint.Zero, nint.Zero) != 0
                 || bounds.W <= 0 || bounds.H <= 0)
                 return;
             // The fit keeps a margin inside the medal rectangle on both axes.
@@ -2293,7 +2293,7 @@ public static class AppearanceRenderer
                 // shrinks the text further.
                 if (GdipCreateFont(family, size, 1, 2, out var measureFont) != 0)
                     GdipCreateFont(family, size, 0, 2, out measureFont);
-                if (measureFont == IntPtr.Zero) break;
+                if (measureFont == nint.Zero) break;
                 try
                 {
                     var full = new Rect(0, 0, 1_000_000, 1_000_000);
@@ -2526,7 +2526,7 @@ public static class AppearanceRenderer
                 new Rect(54f, divider + 17f, nativeWidth - 108f, 36f), 23f,
                 "chinese", Color("#D2DFE8"), theme, true, fit: true, center: true);
             var encoder = Png;
-            return GdipSaveImageToFile(image, file, ref encoder, IntPtr.Zero) == 0;
+            return GdipSaveImageToFile(image, file, ref encoder, nint.Zero) == 0;
         } finally { GdipDeleteGraphics(g); DisposeBitmap(image); if (!preview) ClearPreviewImages(context); } } }
 
     // Picks the wider free band beside the overlay's art layer.
