@@ -173,9 +173,16 @@ public static class AppearanceRenderer
         }
         var cacheDirectory = Path.Combine(AppearanceStore.Root, "appearance", "cache",
             preparePreviews ? "completion-thumbnails" : "thumbnails");
-        var preview = PreparePreviewImage(file, cacheDirectory, limit);
-        if (preview == null) return nint.Zero;
-        var image = LoadPreviewBitmap(preview.File);
+        PreviewFile? preview;
+        nint image;
+        // Loaded under the disk gate, so another thread's trim cannot delete the thumbnail between
+        // finding it and reading it.
+        lock (PreviewDiskGate)
+        {
+            preview = PreparePreviewImage(file, cacheDirectory, limit);
+            if (preview == null) return nint.Zero;
+            image = LoadPreviewBitmap(preview.File);
+        }
         if (image == nint.Zero) return nint.Zero;
         try
         {
@@ -1635,10 +1642,9 @@ public static class AppearanceRenderer
         int overflowRows = overflow ? (int)Math.Ceiling((double)Math.Min(9, charts.Count - 30) / columns) : 0;
         int rows = mainRows + overflowRows;
         float cardW = (w - 2 * margin - (columns - 1) * gap) / columns;
-        // Card height divides what remains after the header, the section bands and the margin.
-        // Only rows minus 2 gaps are taken, so this formula accounts for two fewer inter-row gaps
-        // than the grid draws.
-        float cardH = (contentHeight - header - sectionHeight * (overflow ? 2 : 1) - margin - gap * Math.Max(0, rows - 2)) / rows;
+        // Card height divides what remains after the header, the section bands, the margin and the
+        // gaps the grid draws: one fewer than the rows in each section.
+        float cardH = (contentHeight - header - sectionHeight * (overflow ? 2 : 1) - margin - gap * Math.Max(0, rows - (overflow ? 2 : 1))) / rows;
         ArcBackground(g, theme, w, fullHeight);
         ArcProfile(g, theme, w, (int)header, name, rating, charts);
         ArcSection(g, theme, w, header, sectionHeight, "BEST 30");

@@ -487,9 +487,16 @@ public static class AppearanceRenderer
         }
         var cacheDirectory = Path.Combine(AppearanceStore.Root, "appearance", "cache",
             profileList ? "completion-thumbnails" : "thumbnails");
-        var prepared = PreparePreviewImage(file, cacheDirectory, limit);
-        if (prepared is null) return nint.Zero;
-        var image = LoadPreviewBitmap(prepared.File);
+        PreviewFile? prepared;
+        nint image;
+        // Loaded under the disk gate, so another thread's trim cannot delete the thumbnail between
+        // finding it and reading it.
+        lock (PreviewDiskGate)
+        {
+            prepared = PreparePreviewImage(file, cacheDirectory, limit);
+            if (prepared is null) return nint.Zero;
+            image = LoadPreviewBitmap(prepared.File);
+        }
         if (image == nint.Zero) return nint.Zero;
         try
         {
@@ -2183,10 +2190,10 @@ public static class AppearanceRenderer
         var overflowRows = overflow ? (int)Math.Ceiling((double)Math.Min(9, charts.Count - 30) / columns) : 0;
         var totalRows = primaryRows + overflowRows;
         var cardWidth = (w - margin * 2 - (columns - 1) * gap) / columns;
-        // Card height is what remains after the header, the section bars and the margin, shared by
-        // all rows.
+        // Card height is what remains after the header, the section bars, the margin and the gaps
+        // between rows in each section, shared by all rows.
         var cardHeight = (height - header - sectionHeight * (overflow ? 2 : 1) -
-            margin - gap * Math.Max(0, totalRows - 2)) / totalRows;
+            margin - gap * Math.Max(0, totalRows - (overflow ? 2 : 1))) / totalRows;
         ArcBackground(g, theme, w, fullHeight);
         PackBackgroundPaint(g, theme, PackBackgrounds.Equipped(theme), w, (int)header, true);
         ArcProfile(g, theme, w, (int)header, name, rating, charts, songTitle);

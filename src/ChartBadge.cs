@@ -13,7 +13,7 @@ public static class ChartBadge
     /// badge.
     /// </summary>
     public static string Clear(ChartRating chart) => chart.IsPM ? "PD" : chart.IsFC ? "FL" : "";
-    public static string? ClearColor(ChartRating chart) => chart.IsPM ? "#FF8DD7" : "#B699FF";
+    public static string? ClearColor(ChartRating chart) => chart.IsPM ? "#FF8DD7" : chart.IsFC ? "#B699FF" : null;
     public static string GradeColor(ulong score) => score >= 99000000 ? "#FFE3AB" : score >= 98000000 ? "#C3D5FF" : "#D4E6F2";
     /// <summary>
     /// Null or unrecognised difficulties get the grey default.

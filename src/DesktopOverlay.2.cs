@@ -304,7 +304,7 @@ internal static class DesktopOverlay
                             PresentedFrames++;
                         }
                     }
-                    else DiscardedFrames++;
+                    else Interlocked.Increment(ref DiscardedFrames);
                 }
                 finally { completed.Dispose(); }
             }
@@ -339,14 +339,14 @@ internal static class DesktopOverlay
                     // The gameplay check runs again after rendering, because gameplay may start
                     // while Render is running, and the window thread will not clear _ready again
                     // until it next goes dormant.
-                    if (PresentationState.Gameplay) { DiscardedFrames++; continue; }
+                    if (PresentationState.Gameplay) { Interlocked.Increment(ref DiscardedFrames); continue; }
                     try
                     {
                         var pixels = Render(request);
                         // If a newer frame was still waiting, Exchange hands it back and it is
                         // disposed here; only the latest rendered frame is kept.
                         if (_alive && !PresentationState.Gameplay) Interlocked.Exchange(ref _ready, pixels)?.Dispose();
-                        else { pixels.Dispose(); DiscardedFrames++; }
+                        else { pixels.Dispose(); Interlocked.Increment(ref DiscardedFrames); }
                         RenderedFrames++;
                     }
                     catch (Exception ex) { LastError = ex.Message; Plugin.Logger.LogWarning("[Overlay] 绘图失败：" + ex.Message); _lastRequested = null; }

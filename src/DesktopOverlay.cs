@@ -417,7 +417,7 @@ internal static class DesktopOverlay
                     }
                     else
                     {
-                        DiscardedFrames++;
+                        Interlocked.Increment(ref DiscardedFrames);
                     }
                 }
                 finally
@@ -466,7 +466,7 @@ internal static class DesktopOverlay
                     continue;
                 if (PresentationState.Gameplay)
                 {
-                    DiscardedFrames++;
+                    Interlocked.Increment(ref DiscardedFrames);
                     continue;
                 }
                 try
@@ -479,7 +479,7 @@ internal static class DesktopOverlay
                     else
                     {
                         pixels.Dispose();
-                        DiscardedFrames++;
+                        Interlocked.Increment(ref DiscardedFrames);
                     }
                     RenderedFrames++;
                 }

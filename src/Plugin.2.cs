@@ -198,10 +198,10 @@ public sealed class RatingRuntime : MonoBehaviour
         // length and same constants revision, so skip the rescan.
         if (!replaced && version == _sourceVersion && count == _count && _constantRevision == RatingRepository.ConstantRevision)
             return;
-        // A new source, a shorter history, or a changed update id at the same length means earlier
-        // entries may differ, so the ledger is rebuilt from zero. Only pure growth resumes from
-        // the previous count.
-        bool rollback = replaced || count < _count || (count == _count && version != _sourceVersion);
+        // A new source, a failed scan, a shorter history, or a changed update id at the same length
+        // means earlier entries may differ or were never read, so the ledger is rebuilt from zero.
+        // Only pure growth resumes from the previous count.
+        bool rollback = replaced || _sourceVersion == long.MinValue || count < _count || (count == _count && version != _sourceVersion);
         _source = source;
         _sourceVersion = version;
         if (rollback)

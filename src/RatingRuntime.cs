@@ -108,8 +108,8 @@ public sealed class RatingRuntime : MonoBehaviour
         }
         catch (Exception ex)
         {
-            // The sentinel version makes the next BeginRead skip its early return. If the count is
-            // also unchanged, the ledgers are rebuilt from scratch.
+            // The sentinel version makes the next BeginRead skip its early return and rebuild the
+            // ledgers from scratch.
             _scanning = false;
             _sourceVersion = long.MinValue;
             _nextPoll = now + 1000;
@@ -199,10 +199,11 @@ public sealed class RatingRuntime : MonoBehaviour
         // A changed constant revision alone gets past this return without a reset. The cursor then
         // starts at the end, so only highscores are re-observed before the ledger is republished.
         if (!replaced && version == _sourceVersion && count == _count && _constantRevision == RatingRepository.ConstantRevision) return;
-        // A full rebuild happens when the source object changed, when history shrank, or when the
-        // length is unchanged but the update id moved, meaning entries were rewritten in place.
-        // Otherwise history is treated as append-only and reading resumes at the previous count.
-        bool reset = replaced || count < _count || count == _count && version != _sourceVersion;
+        // A full rebuild happens when the source object changed, after a failed scan, when history
+        // shrank, or when the length is unchanged but the update id moved, meaning entries were
+        // rewritten in place. Otherwise history is treated as append-only and reading resumes at
+        // the previous count.
+        bool reset = replaced || _sourceVersion == long.MinValue || count < _count || count == _count && version != _sourceVersion;
         _source = source;
         _sourceVersion = version;
         if (reset) { _ledger = new ScoreLedger(); _playHistory = new PlayHistoryLedger(); _cursor = 0; }

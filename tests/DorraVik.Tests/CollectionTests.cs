@@ -1,6 +1,8 @@
 using System.Net;
 using System.Text.Json;
 using DorraVik.Core;
+using ifapp.Game.Data;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Xunit;
 
 namespace DorraVik.Tests;
@@ -29,6 +31,21 @@ public class CollectionTests
         Assert.Equal("该曲目暂无可用记录", unknown.GetProperty("error").GetString());
         using var saved = JsonDocument.Parse(File.ReadAllText(Path.Combine(Host.Root, "play-best.json")));
         Assert.Contains(saved.RootElement.GetProperty("plays").EnumerateArray(), p => p.GetProperty("songId").GetString() == "3");
+
+        // A play read while the game's buffer still lags behind its length is kept once the buffer
+        // is ready, even when another play has been appended in between.
+        using (new SaveEdit(plays => plays.Add(SaveEdit.Play(3, "Ultimate", 90_000_000))))
+        {
+            var history = Host.Game.Manager.Results!.history!;
+            var buffer = typeof(GameResultHistory).GetProperty(nameof(GameResultHistory.RawBuffer))!;
+            var ready = buffer.GetValue(history);
+            buffer.SetValue(history, new Il2CppStructArray<GameResultV4>(0));
+            var lagging = Environment.TickCount64 + 600;
+            Host.Until(() => Environment.TickCount64 > lagging);
+            buffer.SetValue(history, ready);
+            using (new SaveEdit(plays => plays.Add(SaveEdit.Play(3, "Ultimate", 91_000_000))))
+                Host.Until(() => Json(HttpMethod.Get, "/api/play-history?songId=3&difficulty=Ultimate&offset=0").GetProperty("total").GetInt32() == 4);
+        }
     }
 
     [Fact]
