@@ -35,10 +35,10 @@ public static class AppearanceConfigMigration
                 string.Equals(Hash(AppearanceStore.ThemePath), intent.CanonicalThemeHash, StringComparison.OrdinalIgnoreCase) &&
                 !string.Equals(Hash(legacyFile), intent.CanonicalThemeHash, StringComparison.OrdinalIgnoreCase))
             {
-                var preferences = JsonSerializer.Deserialize<AppearanceTheme>(File.ReadAllText(AppearanceStore.ThemePath), AppearanceStore.JsonOptions)!;
+                var current = JsonSerializer.Deserialize<AppearanceTheme>(File.ReadAllText(AppearanceStore.ThemePath), AppearanceStore.JsonOptions)!;
                 var legacy = JsonSerializer.Deserialize<AppearanceTheme>(File.ReadAllText(legacyFile), AppearanceStore.JsonOptions)!;
                 // The migrated theme keeps the current export folder rather than the legacy one.
-                legacy.ExportDirectory = preferences.ExportDirectory;
+                legacy.ExportDirectory = current.ExportDirectory;
                 AppearanceStore.Validate(legacy);
                 var resources = new List<AppearanceResource>(legacy.Images.Values); resources.AddRange(legacy.Fonts.Values);
                 var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

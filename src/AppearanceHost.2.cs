@@ -264,17 +264,17 @@ namespace DorraVik
 
         static void RespondFile(NetworkStream stream, string type, string file, bool cache = false)
         {
-            using (var png = File.OpenRead(file))
+            using (var input = File.OpenRead(file))
             {
                 // 同一路径的资源被覆盖后浏览器不会重新请求。
                 var cacheControl = cache ? "private, max-age=3600" : "no-store";
                 var head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: {type}\r\n" +
-                                                   $"Content-Length: {png.Length}\r\nCache-Control: {cacheControl}\r\n" +
+                                                   $"Content-Length: {input.Length}\r\nCache-Control: {cacheControl}\r\n" +
                                                    "X-Content-Type-Options: nosniff\r\nConnection: close\r\n\r\n");
                 stream.Write(head);
                 // The file is streamed in 64 KiB chunks straight to the socket, not loaded into
                 // memory first.
-                png.CopyTo(stream, 65536);
+                input.CopyTo(stream, 65536);
             }
         }
 
@@ -559,7 +559,7 @@ namespace DorraVik
                                             {
                                                 Id = id, File = file, OriginalFile = originalFile,
                                                 Name = String(item, "name", "已导入图片"),
-                                                Crop = item.TryGetProperty("crop", out var crop) ? crop.Clone() : (JsonElement?)null
+                                                Crop = item.TryGetProperty("crop", out var crop) ? crop.Clone() : null
                                             };
                                         }
                                     }

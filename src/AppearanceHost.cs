@@ -329,13 +329,13 @@ public static class AppearanceHost {
           Query(query,"songId",""),Query(query,"difficulty",""),offset,ThemeSnapshot()));
       } else if(req.Method=="GET" && path=="/api/records"){
         var snapshot=new RatingSnapshot();
-        var records=ThemeSnapshot();
+        var theme=ThemeSnapshot();
         var view=CompletionRecords.Create(Query(query,"level","10.8"),
-          snapshot.Charts,records,records.State.Name,snapshot.Rating,Query(query,"pack",""),
+          snapshot.Charts,theme,theme.State.Name,snapshot.Rating,Query(query,"pack",""),
           Query(query,"difficulty","all"));
         Json(raw,new{completions=view,historyRevision=PlayHistoryStore.Revision,
           appearanceGeneration=AppearanceStore.Generation,
-          exportDirectory=B30ExportFiles.ResolveDirectory(records.ExportDirectory)});
+          exportDirectory=B30ExportFiles.ResolveDirectory(theme.ExportDirectory)});
       } else if(req.Method=="POST" && path=="/api/records-preview.png"){
         using var d=JsonDocument.Parse(req.Body!);
         string level=CompletionRecords.NormalizeLevel(String(d.RootElement,"level","10.8"));
@@ -491,15 +491,15 @@ public static class AppearanceHost {
     // Upper bound for the decoded size. For example, 8 base64 chars give (8+3)/4*3 = 6 bytes.
     // Padding makes the real count smaller.
     byte[] raw=new byte[(encoded.Length+3)/4*3];
-    if(!Convert.TryFromBase64Chars(encoded,raw,out int bytes)) throw new FormatException("Invalid Base64 data");
+    if(!Convert.TryFromBase64Chars(encoded,raw,out int length)) throw new FormatException("Invalid Base64 data");
     // 41943040 bytes is 40 MiB. Its base64 form, about 53.3 MiB, still fits under the 64 MiB
     // request cap.
-    if(bytes<=0||bytes>41943040) throw new InvalidDataException("文件大小无效");
+    if(length<=0||length>41943040) throw new InvalidDataException("文件大小无效");
     string ext;
     if(kind=="font"){
       // Accepts the "OTTO", 00 01 00 00 and "ttcf" font signatures. Only "OTTO" is saved as .otf.
       // Collections are saved as .ttf.
-      bool valid=bytes>=4 && (((Encoding.ASCII.GetString(raw,0,4)=="OTTO") || (raw[0]==0&&raw[1]==1&&raw[2]==0&&raw[3]==0) || (Encoding.ASCII.GetString(raw,0,4)=="ttcf")));
+      bool valid=length>=4 && (((Encoding.ASCII.GetString(raw,0,4)=="OTTO") || (raw[0]==0&&raw[1]==1&&raw[2]==0&&raw[3]==0) || (Encoding.ASCII.GetString(raw,0,4)=="ttcf")));
       if(!valid)throw new InvalidDataException("请选择有效的 TTF / OTF 字体");
       ext=Encoding.ASCII.GetString(raw,0,4)=="OTTO"?".otf":".ttf";
     }else{
@@ -507,12 +507,12 @@ public static class AppearanceHost {
       if(ext=="") throw new InvalidDataException("请选择 PNG / JPG / WebP 图片");
       // Magic bytes must match the declared type: 89 50 4E 47 for PNG, FF D8 for JPEG, "RIFF" plus
       // "WEBP" at offset 8 for WebP.
-      bool ok = ext==".png" ? bytes>8&&raw[0]==137&&raw[1]==80&&raw[2]==78&&raw[3]==71
-        : ext==".jpg" ? bytes>3&&raw[0]==255&&raw[1]==216
-        : bytes>12&&Encoding.ASCII.GetString(raw,0,4)=="RIFF"&&Encoding.ASCII.GetString(raw,8,4)=="WEBP";
+      bool ok = ext==".png" ? length>8&&raw[0]==137&&raw[1]==80&&raw[2]==78&&raw[3]==71
+        : ext==".jpg" ? length>3&&raw[0]==255&&raw[1]==216
+        : length>12&&Encoding.ASCII.GetString(raw,0,4)=="RIFF"&&Encoding.ASCII.GetString(raw,8,4)=="WEBP";
       if(!ok) throw new InvalidDataException("图片内容与格式不匹配");
     }
-    var span=raw.AsSpan(0,bytes);
+    var span=raw.AsSpan(0,length);
     // The name holds the first 20 hex digits of SHA-256. Identical uploads map to the same file,
     // which is then not written again.
     string hash=Convert.ToHexString(SHA256.HashData(span))[..20].ToLowerInvariant();

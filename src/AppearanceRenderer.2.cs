@@ -158,7 +158,7 @@ public static class AppearanceRenderer
     /// </summary>
     static nint PreviewImage(string file, int limit = 0)
     {
-        var preparePreviews = limit > 0;
+        var completionThumbnail = limit > 0;
         if (limit == 0) limit = PreviewLimit(file);
         var context = Context;
         var stamp = File.GetLastWriteTimeUtc(file).Ticks;
@@ -172,7 +172,7 @@ public static class AppearanceRenderer
             RemovePreview(context, file);
         }
         var cacheDirectory = Path.Combine(AppearanceStore.Root, "appearance", "cache",
-            preparePreviews ? "completion-thumbnails" : "thumbnails");
+            completionThumbnail ? "completion-thumbnails" : "thumbnails");
         PreviewFile? preview;
         nint image;
         // Loaded under the disk gate, so another thread's trim cannot delete the thumbnail between
@@ -378,10 +378,10 @@ public static class AppearanceRenderer
             if (Directory.Exists(directory)) foreach (var file in Directory.GetFiles(directory, "*.png")) images.Add(file);
         }
 
-        var theme = Path.Combine(root, "appearance", "theme.json");
-        if (File.Exists(theme))
+        var themeFile = Path.Combine(root, "appearance", "theme.json");
+        if (File.Exists(themeFile))
             foreach (var resource in System.Text.Json.JsonSerializer
-                .Deserialize<AppearanceTheme>(File.ReadAllText(theme), AppearanceStore.JsonOptions)!.Images.Values)
+                .Deserialize<AppearanceTheme>(File.ReadAllText(themeFile), AppearanceStore.JsonOptions)!.Images.Values)
             {
                 var file = Path.GetFullPath(Path.Combine(root, resource.File));
                 // Comparing against root plus a separator blocks "../" escapes and sibling folders
@@ -603,7 +603,7 @@ public static class AppearanceRenderer
         // Clear badges are drawn only when the canvas enables them; an empty string here makes the
         // clear badge disappear from the width sums below.
         var clear = canvas.JacketClearStates ? ChartBadge.Clear(chart) : "";
-        var palette = ChartBadge.ClearColor(chart);
+        var clearColor = ChartBadge.ClearColor(chart);
         var scale = Math.Clamp(jacket.W / 180f, .55f, 2.8f);
         var inset = 3 * scale;
         var difficulty = ChartBadge.DifficultyColor(chart.Difficulty);
@@ -622,23 +622,23 @@ public static class AppearanceRenderer
 
         // With includeGrade false the clear mark becomes the large Arc style badge: 40 px tall and
         // 64 px wide, scaled.
-        var gradeWhenClear = !includeGrade;
-        var height = (gradeWhenClear ? 40 : 27) * scale;
+        var wideBadge = !includeGrade;
+        var height = (wideBadge ? 40 : 27) * scale;
         // Three-letter grades such as "EX+" get a wider box: 58 px instead of 47 px, scaled.
         var gradeWidth = canvas.JacketGrades && includeGrade ? ((ChartBadge.Grade(chart.Score).Length == 3 ? 58 : 47) * scale) : 0f;
-        var clearWidth = clear.Length > 0 ? (gradeWhenClear ? 64 : 38) * scale : 0f;
+        var clearWidth = clear.Length > 0 ? (wideBadge ? 64 : 38) * scale : 0f;
         var gap = gradeWidth > 0 && clearWidth > 0 ? 3 * scale : 0f;
         var left = jacket.X + jacket.W - inset - gradeWidth - clearWidth - gap;
         var y = jacket.Y + jacket.H - inset - height;
         if (clearWidth > 0)
         {
             Rect clearBadge = new(left, y, clearWidth, height);
-            if (gradeWhenClear) ArcClearMark(g, clearBadge, clear, scale * 1.15f, theme);
+            if (wideBadge) ArcClearMark(g, clearBadge, clear, scale * 1.15f, theme);
             else
             {
                 Fill(g, clearBadge, Color("#191223", .94));
-                Stroke(g, clearBadge, Color(palette, .85), scale);
-                Text(g, clear, clearBadge, 16 * scale, "geometric", Color(palette), theme,
+                Stroke(g, clearBadge, Color(clearColor, .85), scale);
+                Text(g, clear, clearBadge, 16 * scale, "geometric", Color(clearColor), theme,
                     true, false, false, false, true, false, false, true, true);
             }
             left += clearWidth + gap;
@@ -932,8 +932,8 @@ public static class AppearanceRenderer
             else if (sw / sh > destRatio) sw = sh * destRatio;
             else sh = sw / destRatio;
             // focus 50,50 intentionally keeps the v0.11 centered crop.
-            var sourceLeft = ((float)width - sw) * (float)(focusX / 100);
-            var sourceTop = ((float)height - sh) * (float)(focusY / 100);
+            var sourceLeft = (width - sw) * (float)(focusX / 100);
+            var sourceTop = (height - sh) * (float)(focusY / 100);
             // Mirroring swaps the left and right corners of the target parallelogram, so the image
             // is flipped without a second transform.
             Point[] parallelogram = mirror
@@ -992,7 +992,7 @@ public static class AppearanceRenderer
         if (!bg.Visible) return;
         // Non-B30 layer sets pass retain true, so the overlay keeps its background decoded between
         // frames; B30 drawing loads and frees it on every export.
-        var b30Existing = !ReferenceEquals(layers, theme.State.B30);
+        var participatesInMotion = !ReferenceEquals(layers, theme.State.B30);
         Rect full = new(0, 0, w, h);
         if (ReferenceEquals(layers, theme.State.B30) && theme.State.Canvas["b30"].BackgroundStyle == "infalsus")
         {
@@ -1014,7 +1014,7 @@ public static class AppearanceRenderer
             DrawImage(g, file, new Rect(
                 (float)(w * (1 - scale) * bg.X / 100), (float)(h * (1 - scale) * bg.Y / 100),
                 (float)(w * scale), (float)(h * scale)), bg.Opacity, false, bg.X, bg.Y, false,
-                b30Existing);
+                participatesInMotion);
             return;
         }
         GdipCreateLineBrushFromRect(ref full, Color("#242337", bg.Opacity / 100), Color(theme.State.Accent, bg.Opacity / 100), 0, 0, out var brush);
@@ -1149,8 +1149,8 @@ public static class AppearanceRenderer
     {
         var layer = theme.State.Overlay[key];
         var canvas = theme.State.Canvas["overlay"];
-        var compactDefault = key == "rating" ? 38 : key == "name" ? 24 : key == "delta" ? 16 : 18;
-        var basis = layer.FontSize > 0 ? layer.FontSize : compactDefault;
+        var nominal = key == "rating" ? 38 : key == "name" ? 24 : key == "delta" ? 16 : 18;
+        var basis = layer.FontSize > 0 ? layer.FontSize : nominal;
         if (!canvas.PreserveFontSize) basis *= height / 88.0;
         return (float)(basis * layer.Scale / 100 * canvas.TextScale / 100);
     }
@@ -1200,7 +1200,7 @@ public static class AppearanceRenderer
     public static bool SaveOverlay(string file, string name, string rating, string delta = "", double deltaAge = 1)
     {
         var image = Overlay(name, rating, delta, deltaAge: deltaAge);
-        Guid png = new("557cf406-1a04-11d3-9a73-0000f81ef32e");
+        var png = Png;
         try { return GdipSaveImageToFile(image, file, ref png, nint.Zero) == 0; }
         finally { DisposeBitmap(image); }
     }
@@ -1334,7 +1334,7 @@ public static class AppearanceRenderer
             }
             }
             if (footer > 0) B30Footer(g, theme, w, contentHeight, footer, timestamp, canvas.B30Style == "arc");
-            Guid png = new("557cf406-1a04-11d3-9a73-0000f81ef32e");
+            var png = Png;
             var saved = GdipSaveImageToFile(image, file, ref png, nint.Zero) == 0;
             // Any old entry for this flag is dropped first, so a failed or oversized export never
             // leaves a stale PNG behind.
@@ -1378,11 +1378,11 @@ public static class AppearanceRenderer
     static nint RoundPath(Rect r, float radius)
     {
         GdipCreatePath(0, out var path);
-        float cut = radius * 2;
-        GdipAddPathArc(path, r.X, r.Y, cut, cut, 180, 90);
-        GdipAddPathArc(path, r.X + r.W - cut, r.Y, cut, cut, 270, 90);
-        GdipAddPathArc(path, r.X + r.W - cut, r.Y + r.H - cut, cut, cut, 0, 90);
-        GdipAddPathArc(path, r.X, r.Y + r.H - cut, cut, cut, 90, 90);
+        float diameter = radius * 2;
+        GdipAddPathArc(path, r.X, r.Y, diameter, diameter, 180, 90);
+        GdipAddPathArc(path, r.X + r.W - diameter, r.Y, diameter, diameter, 270, 90);
+        GdipAddPathArc(path, r.X + r.W - diameter, r.Y + r.H - diameter, diameter, diameter, 0, 90);
+        GdipAddPathArc(path, r.X, r.Y + r.H - diameter, diameter, diameter, 90, 90);
         GdipClosePathFigure(path);
         return path;
     }
@@ -1609,7 +1609,7 @@ public static class AppearanceRenderer
         var titleMax = Math.Min(40 * unit, Math.Max(18 * unit, scoreY - titleY - 28 * unit));
         var titleUsed = Text(g, ChartTitle(chart.SongId, theme), new Rect(textLeft, titleY, textW, titleMax), 29 * textUnit, canvas.CardFont,
             Color(canvas.CardColor), theme, true, false, true, false, false, false, false, false, false);
-        var artistY = titleY + titleUsed + 1 * unit;
+        var artistY = titleY + titleUsed + unit;
         Text(g, ChartArtist(chart.SongId, theme), new Rect(textLeft, artistY, textW, Math.Max(0, scoreY - artistY - 2 * unit)),
             15 * textUnit * (float)(canvas.ArtistScale / 100), canvas.CardFont, Color("#B5C9DA"), theme, false, false, true, false, false, false, false, false, false);
         var gradeReserve = canvas.JacketGrades ? 76 * unit : 0;
@@ -1768,9 +1768,9 @@ public static class AppearanceRenderer
         var canvas = theme.State.Canvas["b30"];
         var unit = card.W / 550f;
         var inset = 9 * unit;
-        var diff = ChartBadge.DifficultyColor(row.Difficulty);
-        var clear = CompletionColor(row);
-        InfCardPanel(g, card, unit, diff);
+        var difficultyColor = ChartBadge.DifficultyColor(row.Difficulty);
+        var clearColor = CompletionColor(row);
+        InfCardPanel(g, card, unit, difficultyColor);
         var cover = card.H - inset * 2;
         var textLeft = card.X + inset + cover + 10 * unit;
         var textW = card.X + card.W - inset - textLeft;
@@ -1793,18 +1793,18 @@ public static class AppearanceRenderer
             {
                 JacketGrades = false, JacketClearStates = true, JacketGlow = canvas.JacketGlow
             }, theme, includeGrade: false);
-        else Stroke(g, jacket, Color(diff, .55), 2 * unit);
+        else Stroke(g, jacket, Color(difficultyColor, .55), 2 * unit);
 
         var difficulty = row.Difficulty == "Forbidden" ? "FBD" : row.Difficulty == "Ultimate" ? "ULT" : row.Difficulty == "Evolved" ? "EVO" : "MIN";
         var rowH = 26 * unit, statusW = 88 * unit;
-        Fill(g, new Rect(textLeft, card.Y + inset, textW - statusW, rowH), Color(diff, .32));
-        Fill(g, new Rect(textLeft + textW - statusW, card.Y + inset, statusW, rowH), Color(clear, .2));
+        Fill(g, new Rect(textLeft, card.Y + inset, textW - statusW, rowH), Color(difficultyColor, .32));
+        Fill(g, new Rect(textLeft + textW - statusW, card.Y + inset, statusW, rowH), Color(clearColor, .2));
         Text(g, $"{difficulty} [{CompletionRecords.FormatConstant(row.Constant)}]", new Rect(textLeft + 4 * unit,
             card.Y + inset + 2 * unit, textW - statusW - 6 * unit, rowH), 18 * unit, canvas.CardFont,
             Color("#FFFFFF"), theme, true, false, true, false, false, false, true);
         Text(g, row.Status, new Rect(textLeft + textW - statusW, card.Y + inset + 2 * unit, statusW, rowH),
             16 * unit, row.Played && row.IsClear ? canvas.CardFont : theme.InterfaceLanguage == "ja" ? "japanese" : "chinese",
-            Color(clear), theme, true, false, true, false, true, false, true);
+            Color(clearColor), theme, true, false, true, false, true, false, true);
         var titleY = card.Y + inset + rowH + 4 * unit, contentBottom = card.Y + card.H - inset;
         // Leave enough height for measured three-line CJK/Latin wrapping.
         var scoreY = contentBottom - 66 * unit;
@@ -1918,8 +1918,8 @@ public static class AppearanceRenderer
                 for (var index = 0; index < view.Charts.Count; index++)
                 {
                     var column = index % 3;
-                    var row2 = index / 3;
-                    CompletionCard(g, theme, new Rect(margin + column * (cardW + gap), 490 + row2 * (cardH + gap), cardW, cardH), view.Charts[index]);
+                    var row = index / 3;
+                    CompletionCard(g, theme, new Rect(margin + column * (cardW + gap), 490 + row * (cardH + gap), cardW, cardH), view.Charts[index]);
                 }
                 if (view.Charts.Count == 0)
                     Text(g, CompletionRecords.Label(view.Language, "没有符合筛选的谱面", "条件に一致する譜面がありません"), new Rect(54, 525, 1692, 160), 48,

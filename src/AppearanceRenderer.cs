@@ -470,7 +470,7 @@ public static class AppearanceRenderer
     {
         // An explicit positive limit marks a completion-table thumbnail, stored in its own
         // directory. A limit of 0 takes the size rule from PreviewLimit.
-        var profileList = limit > 0;
+        var completionThumbnail = limit > 0;
         if (limit == 0) limit = PreviewLimit(file);
         var context = Context;
         var stamp = File.GetLastWriteTimeUtc(file).Ticks;
@@ -486,7 +486,7 @@ public static class AppearanceRenderer
             RemovePreview(context, file);
         }
         var cacheDirectory = Path.Combine(AppearanceStore.Root, "appearance", "cache",
-            profileList ? "completion-thumbnails" : "thumbnails");
+            completionThumbnail ? "completion-thumbnails" : "thumbnails");
         PreviewFile? prepared;
         nint image;
         // Loaded under the disk gate, so another thread's trim cannot delete the thumbnail between
@@ -685,8 +685,8 @@ public static class AppearanceRenderer
                 // skipped and the next oldest is tried.
                 info.Delete();
                 total -= length;
-                var data = info.FullName + ".json";
-                if (File.Exists(data)) File.Delete(data);
+                var metadata = info.FullName + ".json";
+                if (File.Exists(metadata)) File.Delete(metadata);
             }
             catch (IOException) { }
         }
@@ -1108,12 +1108,12 @@ public static class AppearanceRenderer
         if (missing != null)
         {
             var sample = missing.ToString();
-            var family_name = new StringBuilder(32);
+            var familyName = new StringBuilder(32);
             // GDI resolves the face by the GDI+ family name.
-            GdipGetFamilyName(family, family_name, 0);
+            GdipGetFamilyName(family, familyName, 0);
             var hdc = CreateCompatibleDC(nint.Zero);
             var font = CreateFontW(-16, 0, 0, 0, 400, 0, 0, 0, 1, 0, 0, 0, 0,
-                family_name.ToString());
+                familyName.ToString());
             // On failure nothing is cached, so the same characters are tested again on the next
             // call.
             if (hdc == nint.Zero || font == nint.Zero)
@@ -1206,8 +1206,8 @@ public static class AppearanceRenderer
             }
             // The returned height comes from the final font size.
             GdipMeasureString(g, text, -1, nativeFont, ref measureRect, format,
-                out var measured2, out _, out _);
-            height = measured2.H;
+                out var finalBox, out _, out _);
+            height = finalBox.H;
         }
         try
         {
@@ -1495,12 +1495,12 @@ public static class AppearanceRenderer
             var unit = h / (b30 ? 155f : 170f);
             // The overlay's label size follows its text scale; B30
             // labels depend on the header height only.
-            var ratingScale = b30
+            var textScale = b30
                 ? 1f : (float)(theme.State.Canvas["overlay"].TextScale / 100.0);
             // A B30 label is 11 units of header height. An overlay label uses a flat 9 when font
             // sizes are preserved, otherwise 11 units, in either case times the text scale.
-            var marker = b30 ? 11 * unit
-                : (theme.State.Canvas["overlay"].PreserveFontSize ? 9 : 11 * unit) * ratingScale;
+            var labelSize = b30 ? 11 * unit
+                : (theme.State.Canvas["overlay"].PreserveFontSize ? 9 : 11 * unit) * textScale;
             const float cardAbsoluteMaximum = 0.72f;
             // Text never takes more than 72 percent of the panel width. The loop below narrows it
             // further for a neighbour on the same row.
@@ -1512,11 +1512,11 @@ public static class AppearanceRenderer
             foreach (var other in layers)
                 if (other.Key != "bg" && other.Key != "art" && other.Key != "delta" && other.Key != item.Item1 &&
                     other.Value.Visible && other.Value.X > layer.X &&
-                    Math.Abs(other.Value.Y - layer.Y) * h / 100.0 < nominalSize + marker * 2)
+                    Math.Abs(other.Value.Y - layer.Y) * h / 100.0 < nominalSize + labelSize * 2)
                     width = Math.Min(width, (float)((other.Value.X - layer.X) * w / 100.0) - (b30 ? 24 : 8));
-            Text(g, item.Item2, new Rect(x, y, width, marker * 1.5f), marker, "geometric",
+            Text(g, item.Item2, new Rect(x, y, width, labelSize * 1.5f), labelSize, "geometric",
                 Color(layer.Color, layer.Opacity / 100 * 0.70), theme);
-            var panelBounds = new Rect(x, y + marker * 1.35f, width, Math.Max(0, h - y - marker * 1.35f));
+            var panelBounds = new Rect(x, y + labelSize * 1.35f, width, Math.Max(0, h - y - labelSize * 1.35f));
             // The name goes through ProfileName so an equipped title plate can sit under it. Its
             // placement is returned for the animated shine.
             if (item.Item1 == "name")
@@ -1550,10 +1550,10 @@ public static class AppearanceRenderer
         if (opacity <= 0) return;
         // Both an ASCII hyphen and the Unicode minus sign mark a drop, shown in a fixed red
         // instead of the layer colour.
-        var tier = delta.StartsWith("-") || delta.StartsWith("−") ? "#FF9898" : layer.Color;
+        var deltaColor = delta.StartsWith("-") || delta.StartsWith("−") ? "#FF9898" : layer.Color;
         var itemWidth = w - x - 4;
         Text(g, delta, new Rect(x, y, Math.Max(0, itemWidth), Math.Max(0, h - y)), fontSize,
-            layer.Font, Color(tier, opacity), theme, bold: true, glow: true);
+            layer.Font, Color(deltaColor, opacity), theme, bold: true, glow: true);
     }
 
     // Draws the animated delta, title shine and pack motion over a
@@ -1574,7 +1574,7 @@ public static class AppearanceRenderer
             Check(GdipCloneBitmapAreaI(0, 0, w, h, PixelArgb, background, out var owned),
                 "overlay base clone");
             nint g = nint.Zero;
-            var saved = false;
+            var transferred = false;
             try
             {
                 Check(GdipGetImageGraphicsContext(owned, out g), "overlay delta graphics");
@@ -1600,13 +1600,13 @@ public static class AppearanceRenderer
                 SongTitleShine(g, title, titleAge);
                 // Once this is set, ownership of the clone passes to the caller, who must dispose
                 // it. On any earlier failure the finally block disposes it.
-                saved = true;
+                transferred = true;
                 return owned;
             }
             finally
             {
                 if (g != nint.Zero) GdipDeleteGraphics(g);
-                if (!saved) DisposeBitmap(owned);
+                if (!transferred) DisposeBitmap(owned);
             }
         }
     }
@@ -1932,10 +1932,10 @@ public static class AppearanceRenderer
         // least 32 px, and is then stretched. For example, 1800x2461 gives a 64x88 surface.
         var sourceHeight = Math.Max(32,
             (int)Math.Ceiling(h * sourceWidth / (double)w));
-        var surface = Bitmap(sourceWidth, sourceHeight, out var media);
+        var surface = Bitmap(sourceWidth, sourceHeight, out var surfaceGraphics);
         try {
             var scale = bg.Scale / 100.0;
-            DrawImage(media, image, new Rect(
+            DrawImage(surfaceGraphics, image, new Rect(
                 (float)(sourceWidth * (1 - scale) * bg.X / 100.0),
                 (float)(sourceHeight * (1 - scale) * bg.Y / 100.0),
                 (float)(sourceWidth * scale), (float)(sourceHeight * scale)),
@@ -1953,7 +1953,7 @@ public static class AppearanceRenderer
                 GdipDrawImagePointsRect(g, surface, destination, 3,
                     0, 0, sourceWidth, sourceHeight, 2, attributes, nint.Zero, nint.Zero);
             } finally { GdipDisposeImageAttributes(attributes); }
-        } finally { GdipDeleteGraphics(media); DisposeBitmap(surface); }
+        } finally { GdipDeleteGraphics(surfaceGraphics); DisposeBitmap(surface); }
         DrawImage(g, AppearanceStore.SafePath("appearance/builtin/b30-grid.png"), new Rect(0, 0, w, h),
             bg.Opacity * 0.08, retain: false);
         DrawImage(g, AppearanceStore.SafePath("appearance/builtin/b30-triangles.png"), new Rect(w * 0.02f, 0, w * 0.96f, h * 0.15f),
@@ -2026,12 +2026,12 @@ public static class AppearanceRenderer
             var lineHeight = size * inkScale;
             // With no charts, DefaultIfEmpty averages a single default ChartRating instead of
             // throwing.
-            var top30 = charts.Take(30).DefaultIfEmpty(new ChartRating())
+            var best30Average = charts.Take(30).DefaultIfEmpty(new ChartRating())
                 .Average(c => c.Rating);
             foreach (var line in new[] {
                 "PTT : " + rating.ToString("F4",
                     System.Globalization.CultureInfo.InvariantCulture),
-                "B30 Avg : " + top30.ToString("F4",
+                "B30 Avg : " + best30Average.ToString("F4",
                     System.Globalization.CultureInfo.InvariantCulture) })
             {
                 Text(g, line, new Rect(x, y, width, lineHeight), size,
@@ -2053,7 +2053,7 @@ public static class AppearanceRenderer
             fit: true, center: true, outline: true);
     }
 
-    private static void InfCardPanel(nint g, Rect r, float unit, string difficulty)
+    private static void InfCardPanel(nint g, Rect r, float unit, string accentColor)
     {
         var outer = new[] {
             new Point(r.X + 10 * unit, r.Y), new Point(r.X + r.W - 8 * unit, r.Y),
@@ -2067,7 +2067,7 @@ public static class AppearanceRenderer
             new(r.X + 1, r.Y + 11 * unit)], Color("#86DFEB", 0.22));
         Lines(g, Color("#8FE5ED", 0.85), 1.8f * unit,
             new Point(r.X + 14 * unit, r.Y + unit), new Point(r.X + r.W * 0.66f, r.Y + unit));
-        Lines(g, Color(difficulty, 0.8), 1.8f * unit,
+        Lines(g, Color(accentColor, 0.8), 1.8f * unit,
             new Point(r.X + r.W * 0.66f, r.Y + unit), new Point(r.X + r.W - 10 * unit, r.Y + unit));
         Lines(g, Color("#9AEAF2", 0.78), unit, new Point(r.X + r.W - 2 * unit, r.Y + r.H - 28 * unit),
             new Point(r.X + r.W - 2 * unit, r.Y + r.H - 12 * unit),
@@ -2099,8 +2099,8 @@ public static class AppearanceRenderer
         var unit = card.W / 550f;
         var scale = (float)(canvas.CardScale / 100.0);
         var pad = 8 * unit;
-        var difficulty = chart is null ? "#ACA2B7" : ChartBadge.DifficultyColor(chart.Difficulty);
-        InfCardPanel(g, card, unit, difficulty);
+        var difficultyColor = chart is null ? "#ACA2B7" : ChartBadge.DifficultyColor(chart.Difficulty);
+        InfCardPanel(g, card, unit, difficultyColor);
         if (chart is null) {
             Text(g, "#" + rank + "  —", new Rect(card.X + pad, card.Y + pad, card.W - pad * 2, card.H - pad * 2),
                 25 * unit, canvas.CardFont, Color("#B3C5D9"), theme);
@@ -2122,15 +2122,15 @@ public static class AppearanceRenderer
         }
         var rankSize = 25 * unit;
         var rankWidth = 48 * unit;
-        Fill(g, new Rect(x, card.Y + pad, textWidth - rankWidth, rankSize), Color(difficulty, 0.30));
+        Fill(g, new Rect(x, card.Y + pad, textWidth - rankWidth, rankSize), Color(difficultyColor, 0.30));
         Fill(g, new Rect(card.X + card.W - pad - rankWidth, card.Y + pad,
             rankWidth, rankSize), Color(rank == 1 ? "#E8C54D" : "#324551"));
-        var name = chart.Difficulty == "Forbidden" ? "FBD"
+        var difficultyName = chart.Difficulty == "Forbidden" ? "FBD"
             : chart.Difficulty == "Ultimate" ? "ULT" : chart.Difficulty == "Evolved" ? "EVO" : "MIN";
         // Difficulty text reaches its base size at a DifficultyScale of 125, not 100 as in the
         // other scales.
         Text(g, chart.Rating.ToString("F4", System.Globalization.CultureInfo.InvariantCulture) + "  " +
-            name + " [" + chart.Constant.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "]",
+            difficultyName + " [" + chart.Constant.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "]",
             new Rect(x + 4 * unit, card.Y + pad + 3 * unit, textWidth - rankWidth - 6 * unit, rankSize),
             17 * unit * scale * (float)(canvas.DifficultyScale / 125.0), canvas.CardFont, Color("#FFFFFF"), theme, true, fit: true, bottom: true);
         Text(g, "#" + rank.ToString(), new Rect(card.X + card.W - pad - rankWidth, card.Y + pad + 3 * unit,
@@ -2204,14 +2204,14 @@ public static class AppearanceRenderer
                 y + i / columns * (cardHeight + gap), cardWidth, cardHeight), i < charts.Count ? charts[i] : null, i + 1, jackets);
         if (overflow)
         {
-            var second = y + primaryRows * cardHeight + (primaryRows - 1) * gap;
-            ArcSection(g, theme, w, second, sectionHeight, "OVER FLOW");
-            second += sectionHeight;
+            var overflowY = y + primaryRows * cardHeight + (primaryRows - 1) * gap;
+            ArcSection(g, theme, w, overflowY, sectionHeight, "OVER FLOW");
+            overflowY += sectionHeight;
             for (var i = 30; i < Math.Min(39, charts.Count); i++)
             {
-                var value = i - 30;
-                ArcCard(g, theme, new Rect(margin + value % columns * (cardWidth + gap),
-                    second + value / columns * (cardHeight + gap), cardWidth, cardHeight), charts[i], i + 1, jackets);
+                var overflowIndex = i - 30;
+                ArcCard(g, theme, new Rect(margin + overflowIndex % columns * (cardWidth + gap),
+                    overflowY + overflowIndex / columns * (cardHeight + gap), cardWidth, cardHeight), charts[i], i + 1, jackets);
             }
         }
     }
@@ -2343,9 +2343,9 @@ public static class AppearanceRenderer
         var canvas = theme.State.Canvas["b30"];
         var unit = card.W / 550f;
         var pad = 9 * unit;
-        var diffuculty = ChartBadge.DifficultyColor(row.Difficulty);
-        var clear = CompletionColor(row);
-        InfCardPanel(g, card, unit, diffuculty);
+        var difficultyColor = ChartBadge.DifficultyColor(row.Difficulty);
+        var clearColor = CompletionColor(row);
+        InfCardPanel(g, card, unit, difficultyColor);
         var box = card.H - pad * 2;
         var x = card.X + pad + box + 10 * unit;
         var textW = card.X + card.W - pad - x;
@@ -2376,7 +2376,7 @@ public static class AppearanceRenderer
                 JacketGlow = canvas.JacketGlow
             }, theme, false);
         else
-            Stroke(g, jacket, Color(diffuculty, 0.55), 2 * unit);
+            Stroke(g, jacket, Color(difficultyColor, 0.55), 2 * unit);
         var difficulty = row.Difficulty switch
         {
             "Forbidden" => "FBD",
@@ -2386,8 +2386,8 @@ public static class AppearanceRenderer
         };
         var labelH = 26 * unit;
         var labelW = 88 * unit;
-        Fill(g, new Rect(x, card.Y + pad, textW - labelW, labelH), Color(diffuculty, 0.32));
-        Fill(g, new Rect(x + textW - labelW, card.Y + pad, labelW, labelH), Color(clear, 0.20));
+        Fill(g, new Rect(x, card.Y + pad, textW - labelW, labelH), Color(difficultyColor, 0.32));
+        Fill(g, new Rect(x + textW - labelW, card.Y + pad, labelW, labelH), Color(clearColor, 0.20));
         Text(g, difficulty + " [" + CompletionRecords.FormatConstant(row.Constant) + "]",
             new Rect(x + 4 * unit, card.Y + pad + 2 * unit, textW - labelW - 6 * unit, labelH), 18 * unit,
             canvas.CardFont, Color("#FFFFFF"), theme, true, fit: true, bottom: true);
@@ -2395,7 +2395,7 @@ public static class AppearanceRenderer
         var localeFont = theme.InterfaceLanguage == "ja" ? "japanese" : "chinese";
         Text(g, row.Status, new Rect(x + textW - labelW, card.Y + pad + 2 * unit, labelW, labelH),
             16 * unit, row.Played && row.IsClear ? canvas.CardFont : localeFont,
-            Color(clear), theme, true, fit: true, center: true, bottom: true);
+            Color(clearColor), theme, true, fit: true, center: true, bottom: true);
         var titleY = card.Y + pad + labelH + 4 * unit;
         var y = card.Y + card.H - pad - 66 * unit;
         var titleHeight = Math.Min(42 * unit, Math.Max(22 * unit, y - titleY - 26 * unit));
@@ -2545,12 +2545,12 @@ public static class AppearanceRenderer
         var layer = (b30 ? theme.State.B30 : theme.State.Overlay)["art"];
         if (!layer.Visible || layer.Opacity <= 0) return (0, w);
         var arc = b30 && theme.State.Canvas["b30"].B30Style == "arc";
-        var classic = theme.Preset == "compact";
+        var compact = theme.Preset == "compact";
         var x = (float)(w * layer.X / 100.0);
         var y = (float)(h * layer.Y / 100.0);
         var width = arc ? (float)(w * 0.12 * layer.Scale / 100.0) :
             (float)(w * (b30
-                ? Math.Min(classic ? 0.25 : 0.32, Math.Max(0.08, 1 - layer.X / 100.0))
+                ? Math.Min(compact ? 0.25 : 0.32, Math.Max(0.08, 1 - layer.X / 100.0))
                 : Math.Min(0.46, Math.Max(0.08, 1 - layer.X / 100.0))) * layer.Scale / 100.0);
         var height = arc ? width : (float)(h * layer.Scale / 100.0);
         // Art entirely off the panel leaves the whole width free.
@@ -2743,11 +2743,11 @@ public static class AppearanceRenderer
             bounds.W - border * 2, bounds.H - border * 2);
         var fill = RoundPath(inner, Math.Max(1, bounds.H * 0.1f));
         GdipCreateLineBrushFromRect(ref inner, 0, 0, 1, 0, out var innerBrush);
-        var navy = badge.Tier == "rainbow"
+        var innerColors = badge.Tier == "rainbow"
             ? new[] { "#47334F", "#142D3D", "#292A44" }
             : new[] { "#715333", "#211C23", "#4C3924" };
         GdipSetLinePresetBlend(innerBrush,
-            [Color(navy[0], opacity), Color(navy[1], opacity), Color(navy[2], opacity)],
+            [Color(innerColors[0], opacity), Color(innerColors[1], opacity), Color(innerColors[2], opacity)],
             [0, 0.52f, 1], 3);
         try { GdipFillPath(g, innerBrush, fill); }
         finally { GdipDeleteBrush(innerBrush); GdipDeletePath(fill); }

@@ -124,7 +124,7 @@ internal static class DesktopOverlay
             // thread that created it.
             if (message == NativeWindow.WmClose) { _alive = false; return nint.Zero; }
             // HTTRANSPARENT (-1) lets mouse input pass through to the game window beneath.
-            if (message == NativeWindow.WmNcHitTest) return new nint(-1);
+            if (message == NativeWindow.WmNcHitTest) return new nint(NativeWindow.HtTransparent);
             if (message == NativeWindow.WmMouseActivate) return new nint(3); // MA_NOACTIVATE
             return NativeWindow.DefWindowProcW(window, message, w, l);
         }
@@ -380,7 +380,7 @@ internal static class DesktopOverlay
             var completed = new Pixels { Width = request.Width, Height = request.Height, Generation = request.Generation };
             try
             {
-                var status = NativeWindow.GdipBitmapLockBits(bitmap, ref rect, 1, 0x26200A, out var data);
+                var status = NativeWindow.GdipBitmapLockBits(bitmap, ref rect, NativeWindow.ImageLockRead, NativeWindow.PixelFormat32bppArgb, out var data);
                 if (status != 0) throw new InvalidOperationException("Bitmap lock: " + status);
                 try
                 {
@@ -395,7 +395,7 @@ internal static class DesktopOverlay
                         {
                             // Rows are read with the source stride, which can include padding, but
                             // written tightly packed at Width*4 bytes per row.
-                            var source = (byte*)(void*)data.Scan0 + y * data.Stride;
+                            var source = (byte*)data.Scan0 + y * data.Stride;
                             var row = target + y * request.Width * 4;
                             for (var x = 0; x < request.Width; x++, source += 4, row += 4)
                             {

@@ -315,17 +315,17 @@ internal static class DesktopOverlay
 
             var snapshot = AppearanceStore.Snapshot();
             var theme = snapshot.Theme;
-            var current = theme.State.Canvas["overlay"];
+            var overlayCanvas = theme.State.Canvas["overlay"];
             var (width, height) = AppearanceRenderer.OverlayDimensions(theme);
             double stamp = now / 1000.0;
-            bool manuallyVisible = PresentationState.ShowOverlay && !Plugin.OverlayManuallyHidden && !NativeWindow.IsIconic(_owner);
-            var (targetX, targetY) = OverlayGeometry.Locate(current.Anchor, width, height,
-                client.Right, client.Bottom, current.ScreenX, current.ScreenY);
+            bool shouldShow = PresentationState.ShowOverlay && !Plugin.OverlayManuallyHidden && !NativeWindow.IsIconic(_owner);
+            var (targetX, targetY) = OverlayGeometry.Locate(overlayCanvas.Anchor, width, height,
+                client.Right, client.Bottom, overlayCanvas.ScreenX, overlayCanvas.ScreenY);
             int x = (int)Math.Round(_x.MoveTo(targetX, stamp, 0.14));
             // While hidden, the panel slides above the client area. With height 120, the target y
             // is -160.
-            int y = (int)Math.Round(_y.MoveTo(manuallyVisible ? targetY : -height - 40, stamp, 0.18));
-            float alpha = (float)_alpha.MoveTo(manuallyVisible ? 1 : 0, stamp, 0.16);
+            int y = (int)Math.Round(_y.MoveTo(shouldShow ? targetY : -height - 40, stamp, 0.18));
+            float alpha = (float)_alpha.MoveTo(shouldShow ? 1 : 0, stamp, 0.16);
             double hoverTarget = NativeWindow.GetCursorPos(out var cursor)
                 ? OverlayGeometry.CursorOpacity(cursor.X, cursor.Y, origin.X + x, origin.Y + y, width, height)
                 : 1;
@@ -344,20 +344,20 @@ internal static class DesktopOverlay
                 Alpha = alpha
             });
 
-            double delta = 0;
+            double deltaAge = 0;
             string rating, name, deltaText;
             lock (Plugin.RatingDataGate)
             {
                 rating = RatingDeltaEffect.FormatRating(Plugin.PlayerRating);
                 name = theme.State.Name;
                 deltaText = Plugin.HasRatingDelta ? Plugin.RatingDeltaText : "";
-                if (deltaText.Length > 0 && manuallyVisible)
+                if (deltaText.Length > 0 && shouldShow)
                 {
                     // The age is measured from the first moment the delta is shown while the panel
                     // is visible.
                     if (Plugin.RatingDeltaVisibleAt == DateTime.MinValue)
                         Plugin.RatingDeltaVisibleAt = DateTime.Now;
-                    delta = (DateTime.Now - Plugin.RatingDeltaVisibleAt).TotalSeconds;
+                    deltaAge = (DateTime.Now - Plugin.RatingDeltaVisibleAt).TotalSeconds;
                 }
             }
             var title = SongTitles.Equipped(theme);
@@ -368,15 +368,15 @@ internal static class DesktopOverlay
             // divides by 30 to get seconds. Hidden layers hold phase 0, so they cause no
             // re-render.
             long animationTicks = now * 30 / 1000;
-            int backgroundPhase = manuallyVisible && background.Animated && backgroundLayer.Visible
+            int backgroundPhase = shouldShow && background.Animated && backgroundLayer.Visible
                 && backgroundLayer.Opacity > 0
                 ? (int)(animationTicks % 120)
                 : 0;
             var nameLayer = theme.State.Overlay["name"];
-            int titlePhase = manuallyVisible && title.Tier.Length > 0 && nameLayer.Visible && nameLayer.Opacity > 0
+            int titlePhase = shouldShow && title.Tier.Length > 0 && nameLayer.Visible && nameLayer.Opacity > 0
                 ? (int)(animationTicks % (title.Tier == "gold" ? 75 : 90))
                 : 0;
-            int deltaPhase = deltaText.Length == 0 ? 0 : RatingDeltaEffect.Phase(delta).Key;
+            int deltaPhase = deltaText.Length == 0 ? 0 : RatingDeltaEffect.Phase(deltaAge).Key;
             bool gameFrame = GameOverlayBridge.WantsFrame;
             var previous = _lastRequested;
             // Only changes that alter pixels trigger a render. Position and alpha are applied at
@@ -386,7 +386,7 @@ internal static class DesktopOverlay
                 || previous.GameFrame != gameFrame || previous.Title != title || previous.TitlePhase != titlePhase
                 || previous.Background != background || previous.BackgroundPhase != backgroundPhase)
             {
-                var request = new Request(theme, snapshot.Generation, name, rating, deltaText, delta,
+                var request = new Request(theme, snapshot.Generation, name, rating, deltaText, deltaAge,
                     width, height, deltaPhase, gameFrame, title, titlePhase, background, backgroundPhase);
                 lock (_requestGate)
                     _requested = request;
@@ -508,13 +508,13 @@ internal static class DesktopOverlay
 
         private unsafe Pixels Render(Request request)
         {
-            var base_ = _baseRequest;
+            var cachedBase = _baseRequest;
             // The base image holds only the content that changes rarely. Delta text, age and the
             // animation phases are drawn over it on every call. When _baseImage is zero, the check
-            // short-circuits before base_ is read, so a null _baseRequest is never dereferenced.
-            if (_baseImage == IntPtr.Zero || base_.Generation != request.Generation || base_.Name != request.Name
-                || base_.Rating != request.Rating || base_.Width != request.Width || base_.Height != request.Height
-                || base_.Title != request.Title || base_.Background != request.Background)
+            // short-circuits before cachedBase is read, so a null _baseRequest is never dereferenced.
+            if (_baseImage == IntPtr.Zero || cachedBase.Generation != request.Generation || cachedBase.Name != request.Name
+                || cachedBase.Rating != request.Rating || cachedBase.Width != request.Width || cachedBase.Height != request.Height
+                || cachedBase.Title != request.Title || cachedBase.Background != request.Background)
             {
                 bool animated = request.Background.Animated;
                 nint next = IntPtr.Zero;

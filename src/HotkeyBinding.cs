@@ -87,7 +87,7 @@ public readonly struct HotkeyBinding
 public sealed class HotkeyTracker
 {
     private string _editor, _overlay, _export;
-    private HotkeyBinding _e, _o, _x;
+    private HotkeyBinding _editorBinding, _overlayBinding, _exportBinding;
     private int _previous;
     private bool _focused;
 
@@ -96,17 +96,17 @@ public sealed class HotkeyTracker
         bool changed = settings.Editor != _editor || settings.Overlay != _overlay || settings.Export != _export;
         // The three bindings are re-parsed only when a setting string changes. A parse failure
         // throws before the cached strings update.
-        if (changed) { _e = HotkeyBinding.Parse(settings.Editor); _o = HotkeyBinding.Parse(settings.Overlay); _x = HotkeyBinding.Parse(settings.Export); _editor = settings.Editor; _overlay = settings.Overlay; _export = settings.Export; }
-        bool de = down(_e.Key), do_ = down(_o.Key), dx = down(_x.Key);
+        if (changed) { _editorBinding = HotkeyBinding.Parse(settings.Editor); _overlayBinding = HotkeyBinding.Parse(settings.Overlay); _exportBinding = HotkeyBinding.Parse(settings.Export); _editor = settings.Editor; _overlay = settings.Overlay; _export = settings.Export; }
+        bool editorDown = down(_editorBinding.Key), overlayDown = down(_overlayBinding.Key), exportDown = down(_exportBinding.Key);
         // With none of the three main keys down, the edge state clears, letting the next press
         // fire again.
-        if (!de && !do_ && !dx) { _previous = 0; _focused = focused; return 0; }
+        if (!editorDown && !overlayDown && !exportDown) { _previous = 0; _focused = focused; return 0; }
         int mods = (down(0x11) ? 1 : 0) | (down(0x12) ? 2 : 0) | (down(0x10) ? 4 : 0);
         // Any held Windows key (0x5B/0x5C) suppresses every binding, and each binding fires only
         // when the held Ctrl/Alt/Shift set equals its modifiers exactly, so Ctrl+Shift+F5 does not
         // trigger a plain F5 binding.
-        int active = down(0x5B) || down(0x5C) ? 0 : (mods == _e.Modifiers && de ? 1 : 0) | (mods == _o.Modifiers && do_ ? 2 : 0) |
-            (mods == _x.Modifiers && dx ? 4 : 0);
+        int active = down(0x5B) || down(0x5C) ? 0 : (mods == _editorBinding.Modifiers && editorDown ? 1 : 0) | (mods == _overlayBinding.Modifiers && overlayDown ? 2 : 0) |
+            (mods == _exportBinding.Modifiers && exportDown ? 4 : 0);
         // Edge detection: a bit is reported only on the frame it turns on. Nothing fires on a
         // frame where focus was just gained or the settings changed, so a key already held at that
         // moment never fires.

@@ -16,7 +16,7 @@ internal sealed class MainThreadPatchRetry
     /// <summary>
     /// Captured at construction, so Tick only acts when called from the constructing thread.
     /// </summary>
-    private readonly int _thread = System.Environment.CurrentManagedThreadId;
+    private readonly int _threadId = System.Environment.CurrentManagedThreadId;
 
     internal MainThreadPatchRetry(System.Func<bool> install, System.Action<bool> completed, long now)
     {
@@ -30,7 +30,7 @@ internal sealed class MainThreadPatchRetry
     internal void Tick(long now)
     {
         if (_done ||
-            System.Environment.CurrentManagedThreadId != _thread ||
+            System.Environment.CurrentManagedThreadId != _threadId ||
             _running ||
             now < _next)
         {

@@ -32,7 +32,7 @@ internal static class PlayHistoryStore
     private static Dictionary<DorraVik.Core.ChartId,DetailedPlay> _best=[];
     private static long _nextRetry;
     private static string? _archiveError,_recentError;
-    private static bool _bestWritable=true,_writable=true;
+    private static bool _bestWritable=true,_recentWritable=true;
     private static bool _writing;
     private static PlayHistoryLedger? _published;
     private static long _revision,_publishedRevision=-1;
@@ -60,7 +60,7 @@ internal static class PlayHistoryStore
         // busy after 5000 ms, initialization fails instead of racing it.
         Flush(5000);
         lock(DiskGate)if(_writing)throw new IOException("History writer is still active");
-        _root=AppearanceStore.Root;_writable=true;_bestWritable=true;_archiveError=null;_recentError=null;
+        _root=AppearanceStore.Root;_recentWritable=true;_bestWritable=true;_archiveError=null;_recentError=null;
         _published=null;_publishedRevision=-1;
         var best=new Dictionary<DorraVik.Core.ChartId,DetailedPlay>();
         var bestPath=Path.Combine(_root,"play-best.json");
@@ -94,7 +94,7 @@ internal static class PlayHistoryStore
         {
             // Recent history stops being saved after a read failure, so the existing file is left
             // untouched.
-            _writable=false;_recentError=ex.Message;
+            _recentWritable=false;_recentError=ex.Message;
             Plugin.Logger.LogWarning("[History] 保留无法读取的历史文件："+ex.Message);
         }
         var recent=ledger.Snapshot();
@@ -146,7 +146,7 @@ internal static class PlayHistoryStore
     private static void QueueSave()
     {
         // With both files read-only there is nothing to save.
-        if(!_writable&&!_bestWritable)return;
+        if(!_recentWritable&&!_bestWritable)return;
         lock(DiskGate)
         {
             // Each call replaces the pending snapshot, so only the newest state gets written. An
@@ -175,10 +175,10 @@ internal static class PlayHistoryStore
             if(_bestWritable)try
             {
                 var bestPath=Path.Combine(pending.Root,"play-best.json");
-                    var bestTempText=JsonSerializer.Serialize(new{version=1,plays=pending.Best.Values},DiskJson);
+                    var bestJson=JsonSerializer.Serialize(new{version=1,plays=pending.Best.Values},DiskJson);
                 PresentationState.WaitForIdle();
                 // Skips the write when the file already holds identical text.
-                if(!File.Exists(bestPath)||RatingRepository.ReadSnapshotText(bestPath)!=bestTempText)
+                if(!File.Exists(bestPath)||RatingRepository.ReadSnapshotText(bestPath)!=bestJson)
                 {
                     // The current file is copied to .bak only if it parses, so a corrupt primary
                     // never overwrites a good backup. A parse failure is ignored and the primary
@@ -189,21 +189,21 @@ internal static class PlayHistoryStore
                         RatingRepository.AtomicWrite(bestPath+".bak",RatingRepository.ReadSnapshotText(bestPath));
                     }
                     catch(Exception ex) when(ex is JsonException or InvalidDataException or InvalidOperationException or KeyNotFoundException or FormatException or OverflowException){}
-                    RatingRepository.AtomicWrite(bestPath,bestTempText);
+                    RatingRepository.AtomicWrite(bestPath,bestJson);
                 }
                 // After success, .bak holds the same text as the primary.
-                if(!File.Exists(bestPath+".bak")||RatingRepository.ReadSnapshotText(bestPath+".bak")!=bestTempText)
-                    RatingRepository.AtomicWrite(bestPath+".bak",bestTempText);
+                if(!File.Exists(bestPath+".bak")||RatingRepository.ReadSnapshotText(bestPath+".bak")!=bestJson)
+                    RatingRepository.AtomicWrite(bestPath+".bak",bestJson);
                 _archiveError=null;
             }
             catch(Exception ex){_archiveError=ex.Message;Plugin.Logger.LogWarning("[History] 最佳记录保存失败："+ex.Message);}
-            if(_writable)
+            if(_recentWritable)
             {
                 try
                 {
-                    var tempText=JsonSerializer.Serialize(new{version=1,plays=DiskRows(pending.Recent)},DiskJson);
+                    var recentJson=JsonSerializer.Serialize(new{version=1,plays=DiskRows(pending.Recent)},DiskJson);
                     PresentationState.WaitForIdle();
-                    RatingRepository.AtomicWrite(Path.Combine(pending.Root,"play-history.json"),tempText);
+                    RatingRepository.AtomicWrite(Path.Combine(pending.Root,"play-history.json"),recentJson);
                     _recentError=null;
                 }
                 catch(Exception ex){_recentError=ex.Message;Plugin.Logger.LogWarning("[History] 游玩详情保存失败："+ex.Message);}

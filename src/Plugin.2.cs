@@ -72,17 +72,17 @@ public sealed class RatingRuntime : MonoBehaviour
                 _nextScene = now + 100;
                 ObserveScenes(now);
             }
-            int keys = _keys.Update(AppearanceStore.Current.Hotkeys, allowRepeats: true, KeyDown);
-            if (keys != 0)
+            int keyPressed = _keys.Update(AppearanceStore.Current.Hotkeys, allowRepeats: true, KeyDown);
+            if (keyPressed != 0)
             {
                 // Hotkeys come from a global key state, so they are ignored unless this process
                 // owns the foreground window.
                 GetWindowThreadProcessId(GetForegroundWindow(), out uint foregroundProcess);
-                if (foregroundProcess != ProcessId) keys = 0;
+                if (foregroundProcess != ProcessId) keyPressed = 0;
             }
-            if ((keys & 1) != 0) AppearanceHost.OpenEditor();
-            if ((keys & 2) != 0) Plugin.OverlayManuallyHidden = !Plugin.OverlayManuallyHidden;
-            if ((keys & 4) != 0) Plugin.QueueExport();
+            if ((keyPressed & 1) != 0) AppearanceHost.OpenEditor();
+            if ((keyPressed & 2) != 0) Plugin.OverlayManuallyHidden = !Plugin.OverlayManuallyHidden;
+            if ((keyPressed & 4) != 0) Plugin.QueueExport();
             // During play nothing else runs; polling resumes immediately once play ends.
             if (PresentationState.Gameplay)
             {
@@ -144,7 +144,7 @@ public sealed class RatingRuntime : MonoBehaviour
             for (int index = 0; index < SceneManager.sceneCount; index++)
             {
                 var scene = SceneManager.GetSceneAt(index);
-                stamp = stamp * 31 + (int)scene.handle * 2 + (scene.isLoaded ? 1 : 0);
+                stamp = stamp * 31 + scene.handle * 2 + (scene.isLoaded ? 1 : 0);
             }
             if (stamp != _sceneStamp) { _sceneStamp = stamp; _results = null; _selection = null; _locateRetries = 4; }
             if (_locateRetries > 0)
@@ -178,12 +178,12 @@ public sealed class RatingRuntime : MonoBehaviour
                 List<(ChartId Chart, int Constant)> charts = new();
                 var songs = data.allSongInfo;
                 if (songs != null)
-                    for (int song = 0; song < songs.Length; song++)
-                        if (songs[song] is { } info && info.ChartInfos is { } infos)
+                    for (int i = 0; i < songs.Length; i++)
+                        if (songs[i] is { } info && info.ChartInfos is { } infos)
                         {
                             string songId = info.Id.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                            for (int chart = 0; chart < infos.Length; chart++)
-                                if (infos[chart] is { Available: true } chartInfo)
+                            for (int j = 0; j < infos.Length; j++)
+                                if (infos[j] is { Available: true } chartInfo)
                                     charts.Add((new ChartId(songId, chartInfo.Difficulty.ToString()), chartInfo.Rating));
                         }
                 RatingRepository.AddMissingConstants(charts);
@@ -201,10 +201,10 @@ public sealed class RatingRuntime : MonoBehaviour
         // A new source, a failed scan, a shorter history, or a changed update id at the same length
         // means earlier entries may differ or were never read, so the ledger is rebuilt from zero.
         // Only pure growth resumes from the previous count.
-        bool rollback = replaced || _sourceVersion == long.MinValue || count < _count || (count == _count && version != _sourceVersion);
+        bool reset = replaced || _sourceVersion == long.MinValue || count < _count || (count == _count && version != _sourceVersion);
         _source = source;
         _sourceVersion = version;
-        if (rollback)
+        if (reset)
         {
             _ledger = new();
             _cursor = 0;
@@ -234,14 +234,14 @@ public sealed class RatingRuntime : MonoBehaviour
         // next attempt starts from scratch.
         if (buffer == null || buffer.Length < declared)
             throw new InvalidOperationException("游戏历史缓冲区尚未准备完成");
-        long budget = Stopwatch.GetTimestamp();
+        long started = Stopwatch.GetTimestamp();
         // At most 512 records per frame, and the loop also stops after about 2 ms, so long
         // histories are spread over many frames. Example: 3000 entries take at least 6 frames.
         int limit = Math.Min(declared, _cursor + 512);
         while (_cursor < limit)
         {
             Observe(buffer[_cursor++]);
-            if ((Stopwatch.GetTimestamp() - budget) * 1000.0 / Stopwatch.Frequency >= 2) break;
+            if ((Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency >= 2) break;
         }
         if (_cursor >= declared) FinishRead();
     }

@@ -56,7 +56,7 @@ public static class B30ExportFiles
     /// <summary>
     /// Creates a generation-paired archive name that does not replace any prior export.
     /// </summary>
-    public static (string HighRes, string Mirage) CreatePaths(string directory)
+    public static (string Jackets, string NoJackets) CreatePaths(string directory)
     {
         // Both names share one generation number, so the pair is advanced until neither file
         // exists; e.g. if only b30_nojacket.png exists, the pair becomes b30_2.png and
@@ -64,10 +64,10 @@ public static class B30ExportFiles
         for (int generation = 1; ; generation++)
         {
             var qualifier = generation == 1 ? "" : "_" + generation.ToString(CultureInfo.InvariantCulture);
-            var high = Path.Combine(directory, "b30" + qualifier + ".png");
-            var mirage = Path.Combine(directory, "b30_nojacket" + qualifier + ".png");
-            if (!File.Exists(high) && !File.Exists(mirage))
-                return (high, mirage);
+            var jackets = Path.Combine(directory, "b30" + qualifier + ".png");
+            var noJackets = Path.Combine(directory, "b30_nojacket" + qualifier + ".png");
+            if (!File.Exists(jackets) && !File.Exists(noJackets))
+                return (jackets, noJackets);
         }
     }
 

@@ -140,7 +140,7 @@ public sealed class RatingRuntime : MonoBehaviour
             for (var i = 0; i < SceneManager.sceneCount; i++)
             {
                 var scene = SceneManager.GetSceneAt(i);
-                stamp = stamp * 31 + (int)scene.handle * 2 + (scene.isLoaded ? 1 : 0);
+                stamp = stamp * 31 + scene.handle * 2 + (scene.isLoaded ? 1 : 0);
             }
             // The stamp hashes each scene's handle and loaded flag. Any change drops the cached
             // screens and allows four lookups, one every 250 ms.
@@ -260,7 +260,7 @@ public sealed class RatingRuntime : MonoBehaviour
             // so keep both in step.
             _playHistory.Observe(new DetailedPlay(
                 songId, difficulty, value.PlayerScore,
-                (int)value.CalculatedPaceValue,
+                value.CalculatedPaceValue,
                 value.Lamp == GameResultLamp._7QA || value.CalculatedResultClear >= GameResultClear._eQA,
                 value.CalculatedResultClear >= GameResultClear._fQA,
                 value.CalculatedResultClear == GameResultClear._gQA,
