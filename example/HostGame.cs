@@ -14,7 +14,7 @@ namespace DorraVik.Example;
 public sealed class HostGame
 {
     private readonly string _savePath;
-    private int _plays;
+    private int _recordedPlays;
     private readonly SongSelectScene _select = new();
     private readonly ResultsScene _results = new() { enabled = false };
     private readonly GameScene _play = new();
@@ -57,9 +57,9 @@ public sealed class HostGame
             ? completed.EnumerateArray().Select(id => Array.FindIndex(packs, pack => pack.Id.Value == id.GetInt32())).ToHashSet()
             : new HashSet<int>();
         var plays = root.GetProperty("plays").EnumerateArray().Select(Play).ToList();
-        if (Manager.Results is null || plays.Count < _plays) { Manager.Results = new GameResultsV4(); _plays = 0; }
-        foreach (var play in plays.Skip(_plays)) Manager.Results.Record(play);
-        _plays = plays.Count;
+        if (Manager.Results is null || plays.Count < _recordedPlays) { Manager.Results = new GameResultsV4(); _recordedPlays = 0; }
+        foreach (var play in plays.Skip(_recordedPlays)) Manager.Results.Record(play);
+        _recordedPlays = plays.Count;
     }
 
     private static GameResultV4 Play(JsonElement play)

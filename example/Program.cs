@@ -1,4 +1,4 @@
-// The start: does the loader's, the engine's and the game's part around the plug-in, and no more.
+// Example host: does the loader's, the engine's and the game's part around the plug-in, and no more.
 // Usage: dotnet run --project example -- <config-parent-folder> <save.json>
 using System.Collections.Concurrent;
 using DorraVik;

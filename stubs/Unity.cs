@@ -54,13 +54,12 @@ namespace UnityEngine
         public TextureWrapMode wrapMode { get; set; }
         /// <summary>The raw RGBA32 pixels last loaded, bottom row first as Unity keeps them.</summary>
         public byte[] Data { get; }
-        public int Applied { get; private set; }
         public void LoadRawTextureData(IntPtr data, int size)
         {
             if (size != Data.Length) throw new ArgumentException("LoadRawTextureData: not enough data provided");
             System.Runtime.InteropServices.Marshal.Copy(data, Data, 0, size);
         }
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => Applied++;
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public struct Color

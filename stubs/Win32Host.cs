@@ -15,10 +15,6 @@ public static class Win32Host
         int width, int height);
     [DllImport("user32.dll")] private static extern void StandInSetForeground(nint window);
     [DllImport("user32.dll")] private static extern void StandInSetKey(int virtualKey, int down);
-    [DllImport("user32.dll")] private static extern void StandInSetCursor(int x, int y);
-    [DllImport("user32.dll")] private static extern void StandInSetIconic(nint window, int iconic);
-    [DllImport("user32.dll")] private static extern void StandInSetClientRect(nint window, int x, int y, int width, int height);
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern nint StandInFindWindow(string className);
     [DllImport("user32.dll")]
     private static extern int StandInFrame(nint window, out int x, out int y, out int width, out int height,
         out int alpha, out int visible, [Out] byte[] pixels, int capacity);
@@ -29,11 +25,6 @@ public static class Win32Host
 
     public static void SetForeground(nint window) => StandInSetForeground(window);
     public static void SetKey(int virtualKey, bool down) => StandInSetKey(virtualKey, down ? 1 : 0);
-    public static void SetCursor(int x, int y) => StandInSetCursor(x, y);
-    public static void SetIconic(nint window, bool iconic) => StandInSetIconic(window, iconic ? 1 : 0);
-    public static void SetClientRect(nint window, int x, int y, int width, int height) =>
-        StandInSetClientRect(window, x, y, width, height);
-    public static nint FindWindow(string className) => StandInFindWindow(className);
 
     /// <summary>The window's last presented frame (Count 0 and no pixels if it never presented).</summary>
     public static PresentedFrame Frame(nint window)

@@ -21,14 +21,14 @@ typedef struct {
 
 #define MAX_WINDOWS 64
 #define MAX_CLASSES 32
-#define NAME 128
+#define MAX_NAME 128
 
 typedef struct {
-    void *handle, *owner; uint16_t cls[NAME], title[NAME]; uint32_t pid;
+    void *handle, *owner; uint16_t cls[MAX_NAME], title[MAX_NAME]; uint32_t pid;
     int x, y, width, height, iconic, visible; WNDPROC proc;
     int fx, fy, fw, fh, alpha, presents; uint8_t *pixels; /* last presented frame, top-down BGRA */
 } Window;
-typedef struct { uint16_t name[NAME]; WNDPROC proc; } Class;
+typedef struct { uint16_t name[MAX_NAME]; WNDPROC proc; } Class;
 
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static Window windows[MAX_WINDOWS];
@@ -67,7 +67,7 @@ static void *add_window(const uint16_t *cls, const uint16_t *title, int pid, int
         if (win->handle) continue;
         memset(win, 0, sizeof *win);
         win->handle = (void *)next_handle; next_handle += 4;
-        u16copy(win->cls, NAME, cls); u16copy(win->title, NAME, title);
+        u16copy(win->cls, MAX_NAME, cls); u16copy(win->title, MAX_NAME, title);
         win->pid = pid; win->x = x; win->y = y; win->width = w; win->height = h;
         win->visible = visible; win->proc = proc; win->alpha = 255;
         return win->handle;
@@ -145,7 +145,7 @@ EXPORT uint16_t RegisterClassExW(const WNDCLASSEXW *wc) {
     pthread_mutex_lock(&lock);
     for (int i = 0; !find_class(wc->lpszClassName) && i < MAX_CLASSES; i++)
         if (!classes[i].name[0]) {
-            u16copy(classes[i].name, NAME, wc->lpszClassName);
+            u16copy(classes[i].name, MAX_NAME, wc->lpszClassName);
             classes[i].proc = wc->lpfnWndProc;
             atom = 0xC000 + i;
             break;
@@ -292,19 +292,6 @@ EXPORT void StandInSetKey(int vk, int down) {
     pthread_mutex_lock(&lock); if (vk >= 0 && vk < 256) keys[vk] = down != 0; pthread_mutex_unlock(&lock);
 }
 
-EXPORT void StandInSetCursor(int x, int y) { pthread_mutex_lock(&lock); cursor.x = x; cursor.y = y; pthread_mutex_unlock(&lock); }
-
-EXPORT void StandInSetIconic(void *w, int iconic) {
-    pthread_mutex_lock(&lock); Window *win = find(w); if (win) win->iconic = iconic != 0; pthread_mutex_unlock(&lock);
-}
-
-EXPORT void StandInSetClientRect(void *w, int x, int y, int width, int height) {
-    pthread_mutex_lock(&lock);
-    Window *win = find(w);
-    if (win) { win->x = x; win->y = y; win->width = width; win->height = height; }
-    pthread_mutex_unlock(&lock);
-}
-
 EXPORT int StandInFrame(void *w, int *x, int *y, int *width, int *height, int *alpha, int *visible, uint8_t *pixels, int capacity) {
     pthread_mutex_lock(&lock);
     Window none = { 0 }, *win = find(w);
@@ -320,13 +307,4 @@ EXPORT int StandInFrame(void *w, int *x, int *y, int *width, int *height, int *a
     int presents = win->presents;
     pthread_mutex_unlock(&lock);
     return presents;
-}
-
-EXPORT void *StandInFindWindow(const uint16_t *className) {
-    void *w = 0;
-    pthread_mutex_lock(&lock);
-    for (int i = 0; className && !w && i < MAX_WINDOWS; i++)
-        if (windows[i].handle && u16eq(windows[i].cls, className)) w = windows[i].handle;
-    pthread_mutex_unlock(&lock);
-    return w;
 }

@@ -37,12 +37,12 @@ public class CollectionTests
         using (new SaveEdit(plays => plays.Add(SaveEdit.Play(3, "Ultimate", 90_000_000))))
         {
             var history = Host.Game.Manager.Results!.history!;
-            var buffer = typeof(GameResultHistory).GetProperty(nameof(GameResultHistory.RawBuffer))!;
-            var ready = buffer.GetValue(history);
-            buffer.SetValue(history, new Il2CppStructArray<GameResultV4>(0));
-            var lagging = Environment.TickCount64 + 600;
-            Host.Until(() => Environment.TickCount64 > lagging);
-            buffer.SetValue(history, ready);
+            var rawBuffer = typeof(GameResultHistory).GetProperty(nameof(GameResultHistory.RawBuffer))!;
+            var ready = rawBuffer.GetValue(history);
+            rawBuffer.SetValue(history, new Il2CppStructArray<GameResultV4>(0));
+            var lagUntil = Environment.TickCount64 + 600;
+            Host.Until(() => Environment.TickCount64 > lagUntil);
+            rawBuffer.SetValue(history, ready);
             using (new SaveEdit(plays => plays.Add(SaveEdit.Play(3, "Ultimate", 91_000_000))))
                 Host.Until(() => Json(HttpMethod.Get, "/api/play-history?songId=3&difficulty=Ultimate&offset=0").GetProperty("total").GetInt32() == 4);
         }

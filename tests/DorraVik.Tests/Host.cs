@@ -86,10 +86,10 @@ internal sealed class SaveEdit : IDisposable
 {
     private readonly string _original = File.ReadAllText(Host.SavePath);
 
-    internal SaveEdit(Action<System.Text.Json.Nodes.JsonArray> plays)
+    internal SaveEdit(Action<System.Text.Json.Nodes.JsonArray> editPlays)
     {
         var save = System.Text.Json.Nodes.JsonNode.Parse(_original)!;
-        plays(save["plays"]!.AsArray());
+        editPlays(save["plays"]!.AsArray());
         File.WriteAllText(Host.SavePath, save.ToJsonString());
         Host.Game.Reload();
     }

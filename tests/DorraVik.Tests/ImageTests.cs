@@ -38,7 +38,7 @@ public class ImageTests
     public void PreviewRoutesAnswerPngs()
     {
         Host.Start();
-        Assert.Equal((AppearanceRenderer.OverlayDimensions(AppearanceStore.Current)), PngSize(Png(HttpMethod.Get, "/api/overlay.png?deltaPreview=1")));
+        Assert.Equal(AppearanceRenderer.OverlayDimensions(AppearanceStore.Current), PngSize(Png(HttpMethod.Get, "/api/overlay.png?deltaPreview=1")));
         PngSize(Png(HttpMethod.Get, "/api/b30.png"));
         var state = JsonSerializer.Serialize(AppearanceStore.Current.State, AppearanceStore.JsonOptions);
         PngSize(Png(HttpMethod.Post, "/api/b30-preview.png", "{\"state\":" + state + "}"));
